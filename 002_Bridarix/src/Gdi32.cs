@@ -260,6 +260,10 @@ public class Gdi32
     /// </summary>
     public const int TRANSPARENT = 1;
     public const int OPAQUE = 2;
+    public static class SetBkModeType
+    {
+        public const int TRANSPARENT = 1, OPAQUE = 2;
+    }
     [DllImport("gdi32.dll")]
     public static extern int SetBkMode(IntPtr hdc, int iBkMode);
 

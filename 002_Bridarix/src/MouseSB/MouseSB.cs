@@ -4,6 +4,15 @@ using System.Windows.Forms;
 
 namespace MouseSB
 {
+    public delegate void DragDropHandler(object sender, DragEventArgs drgevent, bool sink);
+    public delegate void DragOverHandler(object sender, DragEventArgs drgevent, bool sink);
+    public enum Msg
+    {
+        Down = 0,
+        Up = 1,
+        Move = 2
+    }
+
     /// <summary>
     /// User controls that want accessibility features must implement this interface.
     /// </summary>
@@ -24,7 +33,7 @@ namespace MouseSB
         /// <summary>
         /// Every SB implementer must have one SBH object.
         /// </summary>
-        SBH SBH { get; set; }
+        SBH SBH { get; }
     }
 
     /// <summary>

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using Uniscribe;
 using System;
 using System.Text;
-using RentaZo.CoreStructures;
 using Bridarix.EditBox;
 using System.Windows.Forms;
 

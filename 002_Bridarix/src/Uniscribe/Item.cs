@@ -1999,7 +1999,7 @@ namespace Uniscribe
             )
         {
             // display it's auto-pick status
-            if (a.autoPick == Uniscribe.Attr.interval.non) {
+            if (a.autoPick == Uniscribe.Attr.interval.none) {
                 return;
             }
 

@@ -2179,7 +2179,7 @@ namespace Uniscribe
 		/// This function sends whatever possible to be analyzed from the _toBeAnalyzed
 		/// list. 
 		/// </summary>
-		public void SendForSpelling(int caretPos)
+		public void SendForSpelling(int caretPos = 0)
 		{
 			if (null == AnalyzeSpelling) {
 				return;

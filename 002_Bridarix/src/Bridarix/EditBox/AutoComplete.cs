@@ -11,10 +11,6 @@ namespace Bridarix.EditBox
 {
     #region AutoCompleteItem
 
-    /// <summary>
-    /// Flag values are powers of two, so hit types can be combined with bitwise OR.
-    /// </summary>
-    public enum ACHitTypes { Unknown = 0, TM = 1, TermBase = 2, BackgroundResource = 4 };
     public class AutoCompleteItem
     {
         public readonly int LengthInOrig;
@@ -388,7 +384,7 @@ namespace Bridarix.EditBox
             // states are not painted.
             User32.SuspendDrawing(listBox);
 
-            listBox.SetContent(list, host.RTL);
+            listBox.SetContent(list, host.RTL, CJK);
             listBox.SelectLine(candIX);
             listBox.SetHoverLine(-1);
 

@@ -313,11 +313,11 @@ namespace Bridarix.EditBox
                         PointF[] poly1, poly2;
                         PointF br;
                         _CalculatePolygon(height, h, wid, _RTL, _open, out poly1, out poly2, out br);
-                        using (SolidBrush imgBgd = new SolidBrush(eoptions.GetColor((_bSpecial ? EditBoxColors.TagBhl1Bgd : EditBoxColors.TagBgd1))))
+                        using (SolidBrush imgBgd = new SolidBrush(eoptions.GetColor((_bSpecial ? EditBoxColors.SpecialITagBackground : EditBoxColors.ITagBackground))))
                         {
-                            using (SolidBrush imgBgd2 = new SolidBrush(eoptions.GetColor((_bSpecial ? EditBoxColors.TagBhl2Bgd : EditBoxColors.TagBgd2))))
+                            using (SolidBrush imgBgd2 = new SolidBrush(eoptions.GetColor((_bSpecial ? EditBoxColors.SpecialITagBorder : EditBoxColors.ITagBorder))))
                             {
-                                using (SolidBrush imgText = new SolidBrush(eoptions.GetColor((_bSpecial ? EditBoxColors.TagBhlText : EditBoxColors.TagText))))
+                                using (SolidBrush imgText = new SolidBrush(eoptions.GetColor((_bSpecial ? EditBoxColors.SpecialITagText : EditBoxColors.ITagText))))
                                 {
                                     g.FillPolygon(imgBgd, poly1);
                                     if (poly2 != null)

@@ -48,7 +48,7 @@ namespace Bridarix.EditBox
 		public void SetOption( string name, bool value ) { _core.SetOption( name, value ); } 
 		public ITextProvider TextProvider { set { _core.TextProvider = value; } }
 		public IAppearanceOptions AppearanceOptions { set { _core.AppearanceOptions = value; } }
-		public RentaZo.CoreStructures.IGraphicsProvider GraphicsProvider { set { _core.GraphicsProvider = value; } }
+		public MemoQ.CoreStructures.IGraphicsProvider GraphicsProvider { set { _core.GraphicsProvider = value; } }
 		#endregion
 		/// <summary>
 		/// Every event below stores its handlers on the core. This box keeps no delegate list of
@@ -261,7 +261,7 @@ namespace Bridarix.EditBox
 		public EditContent Content => _core.Content;
 		public EditContent SelectedContent => _core.SelectedContent;
 		public void SetContent( EditContent content, bool RTL, bool includesSpellingFlags = false, bool grammarIngnoreOnce = false ) { _core.SetContent( content, RTL, includesSpellingFlags, grammarIngnoreOnce ); }
-		public RentaZo.CoreStructures.Segment Segment => _core.Segment;
+		public MemoQ.CoreStructures.Segment Segment => _core.Segment;
 		public bool Dirty
 		{
 			get => _core.Dirty;
@@ -292,9 +292,9 @@ namespace Bridarix.EditBox
 		public bool HasSpellingProvider => _core.HasSpellingProvider;
 		public void SpellcheckRemainingItems() { _core.SpellcheckRemainingItems(); }
 		public bool AllItemsSpellChecked => _core.AllItemsSpellChecked;
-		public RentaZo.CoreStructures.RowDecorations.CachedSpellingError SpellingErrorInPos( Point screenPos, out string word, ref Rectangle boundary ) { return _core.SpellingErrorInPos( screenPos, out word, ref boundary ); }
-		public RentaZo.CoreStructures.RowDecorations.CachedSpellingError GrammarErrorInPos( Point screenPos, ref Rectangle boundary ) { return _core.GrammarErrorInPos( screenPos, ref boundary ); }
-		public RentaZo.CoreStructures.RowDecorations.CachedSpellingError[] SpellingErrors
+		public MemoQ.CoreStructures.RowDecorations.CachedSpellingError SpellingErrorInPos( Point screenPos, out string word, ref Rectangle boundary ) { return _core.SpellingErrorInPos( screenPos, out word, ref boundary ); }
+		public MemoQ.CoreStructures.RowDecorations.CachedSpellingError GrammarErrorInPos( Point screenPos, ref Rectangle boundary ) { return _core.GrammarErrorInPos( screenPos, ref boundary ); }
+		public MemoQ.CoreStructures.RowDecorations.CachedSpellingError[] SpellingErrors
 		{
 			get => _core.SpellingErrors;
 			set => _core.SpellingErrors = value;

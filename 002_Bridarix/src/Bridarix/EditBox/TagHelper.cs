@@ -4,7 +4,7 @@ using System.Drawing.Drawing2D;
 using System.Linq;
 using System.Windows.Forms;
 
-using RentaZo.CoreStructures;
+using MemoQ.CoreStructures;
 using Bridarix.Utils;
 using Uniscribe;
 
