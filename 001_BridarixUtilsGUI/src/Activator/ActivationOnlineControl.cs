@@ -7,6 +7,7 @@ using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using Bridarix.Utils.Net.Proxy;
+using MemoQ.Controls;
 
 namespace Bridarix.Utils.GUI.Activator
 {

@@ -91,7 +91,7 @@ namespace Bridarix.Utils.GUI.DirectoryServices.MemoQ.TSConfiguration.EditionPoli
 						if (!typeof(T).IsValueType) throw new InvalidOperationException();
 						// Reflection is used because the struct marshaler needs the struct
 						// constraint that T lacks here.
-						return (ArrayElementMarshaler<T>)Activator.CreateInstance(typeof(StructArrayElementMarshaler<>).MakeGenericType(typeof(T)));
+						return (ArrayElementMarshaler<T>)System.Activator.CreateInstance(typeof(StructArrayElementMarshaler<>).MakeGenericType(typeof(T)));
 				}
 
 				throw new InvalidOperationException();
