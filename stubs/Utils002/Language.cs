@@ -83,9 +83,13 @@ namespace Bridarix.Utils
                 if (neutralByT == null)
                 {
                     neutralByT = new Dictionary<string, string>();
+                    // The shortest name wins: "zh" rather than "zh-Hans".
                     foreach (CultureInfo ci in CultureInfo.GetCultures(CultureTypes.NeutralCultures))
-                        if (ci.Name.Length != 0 && !neutralByT.ContainsKey(ci.ThreeLetterISOLanguageName))
-                            neutralByT.Add(ci.ThreeLetterISOLanguageName, ci.Name);
+                    {
+                        string known;
+                        if (ci.Name.Length != 0 && (!neutralByT.TryGetValue(ci.ThreeLetterISOLanguageName, out known) || ci.Name.Length < known.Length))
+                            neutralByT[ci.ThreeLetterISOLanguageName] = ci.Name;
+                    }
                 }
             }
             string name;
