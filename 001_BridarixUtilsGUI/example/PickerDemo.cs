@@ -2,7 +2,7 @@ using System;
 using System.Windows.Forms;
 using Bridarix.Utils.GUI.DirectoryServices.MemoQ.TSConfiguration.EditionPolicy;
 
-namespace Bridarix.Utils.GUI.Example
+namespace UtilsGUIExample
 {
     /// <summary>
     /// The directory object picker (J4): a computer scope for users and groups (users only with the
@@ -12,7 +12,7 @@ namespace Bridarix.Utils.GUI.Example
     {
         public static int Run(string[] args)
         {
-            bool usersOnly = args.Length > 1 && args[1] == "users";
+            bool usersOnly = args.Length > 0 && args[0] == "users";
             var dialog = new DirectoryObjectDialog { MultiSelect = true };
             dialog.AddScope(DirectoryScope.Computer, users: true, groups: !usersOnly);
 
