@@ -34,8 +34,8 @@ namespace UtilsGUIExample
                     return ActivationDemo.Run(rest);
                 case "server":
                     return LicenseServerDemo.Run(rest);
-                // ---- Directory object picker: developer b1 adds its one line here ----
-                // ---- (case "picker": return PickerDemo.Run(rest);)                 ----
+                case "picker":
+                    return PickerDemo.Run(rest);
                 default:
                     Console.Error.WriteLine("Usage: Example.exe list | activate URL [SERIAL [NAME]] | server PORT [REQUESTS]");
                     return 2;
