@@ -32,7 +32,7 @@ namespace Tests.UtilsGUI
             Assert.Equal(DialogResult.OK, result);
             Assert.Equal(new[] { "root user", "users group" }, dialog.Selections.Select(s => s.Name + " " + s.Class));
             var root = dialog.Selections[0];
-            Assert.Equal("WinNT://" + Dns.GetHostName() + "/root", root.ADSPath);
+            Assert.Equal("WinNT://" + Dns.GetHostName() + "/" + root.Name, root.ADSPath);
             Assert.Equal(DirectoryScope.Computer, root.Scope);
             Assert.Equal("", root.UPN);
             Assert.True(root.AdditionalAttributes.ContainsKey("objectSid"));
