@@ -19,6 +19,7 @@ namespace Bridarix.EditBox.Example
                 case "rtl":
                     return SegmentDemo.Run(true);
                 // Other demos, one line each:
+                case "markup": return MarkupDemo.Run(); // e4: highlights, spelling, autocomplete, tags
                 // (end of other demos)
                 default:
                     Console.Error.WriteLine("Unknown demo: " + demo);
