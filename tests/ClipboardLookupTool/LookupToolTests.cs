@@ -1,0 +1,119 @@
+using System;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using ClipboardLookupTool;
+using Xunit;
+
+namespace Tests.LookupTool
+{
+    /// <summary>
+    /// The clipboard lookup tool (003): start, lookup and the rules TMSearch applies, with TM folders
+    /// and settings in a temporary home (TmHome). Needs the X display.
+    /// </summary>
+    [Collection("ClipboardLookupTool")]
+    public class LookupToolTests
+    {
+        private static string[] Rows(ListView list)
+        {
+            return list.Items.Cast<ListViewItem>().Select(i => string.Join("|", i.SubItems.Cast<ListViewItem.ListViewSubItem>().Select(s => s.Text))).ToArray();
+        }
+
+        private static string[] Lookup(TMSearch search, string text)
+        {
+            return search.DoLookup(text).Select(h => h.MatchRate + "|" + h.SourceText + "|" + h.TargetText + "|" + h.TMName).ToArray();
+        }
+
+        [Fact]
+        public void StartOpensTheWindowAndNamesTheTMThatFailedToOpen()
+        {
+            TmHome.Reset(TmHome.Checked(1, 2));
+            TmHome.AddTM(1, "Good", "en", "de", false, "Hello.", "Hallo.");
+            TmHome.AddTM(2, "Broken", "en", "de", false, null);
+            string failed = null, shown = null;
+            Timer timer = TmHome.WhenOpen("ClipboardLookupForm", form =>
+            {
+                Label label = TmHome.Find<Label>(form, "lblFailedTMs");
+                failed = label.Visible ? label.Text : null;
+                shown = string.Join(",", Application.OpenForms.Cast<Form>().Select(f => f.GetType().Name));
+                form.Close();
+            });
+
+            typeof(TMSearch).Assembly.GetType("ClipboardLookupTool.Program").GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
+            timer.Dispose();
+
+            Assert.Equal("ClipboardLookupForm", shown);
+            Assert.Equal("These TMs could not be opened: Broken", failed);
+        }
+
+        [Fact]
+        public void CopiedTextIsLookedUpAndADoubleClickedHitGoesToTheClipboard()
+        {
+            TmHome.Reset(TmHome.Checked(1, 2) + "<MinMatchRate>60</MinMatchRate><ActivateForClipboard>false</ActivateForClipboard>");
+            TmHome.AddTM(1, "EN-DE", "en", "de", false, "The printer is out of paper.", "Der Drucker hat kein Papier mehr.", "Open the cover.", "Öffnen Sie die Abdeckung.");
+            TmHome.AddTM(2, "DE-EN", "de", "en", true, "Der Drucker hat kein Papier.", "The printer has no paper.");
+            using (ClipboardLookupForm form = new ClipboardLookupForm())
+            {
+                form.Show();
+                ListView hits = TmHome.Find<ListView>(form, "lvHits");
+
+                form.clipboardListener_DataReady("The printer is out of paper.");
+                Assert.Equal(new[] { "100%|The printer is out of paper.|Der Drucker hat kein Papier mehr.|EN-DE", "61%|The printer has no paper.|Der Drucker hat kein Papier.|DE-EN" }, Rows(hits));
+
+                hits.Items[1].Selected = true;
+                typeof(Control).GetMethod("OnDoubleClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(hits, new object[] { EventArgs.Empty });
+                Assert.Equal("Der Drucker hat kein Papier.", Clipboard.GetText());
+
+                form.clipboardListener_DataReady("Something else entirely");
+                Assert.Empty(Rows(hits));
+                form.Close();
+            }
+        }
+
+        [Fact]
+        public void PenaltiesGoByTMNameAndHitsComeBestFirst()
+        {
+            // The penalty entry carries another TM's guid: only its name counts.
+            TmHome.Reset(TmHome.Checked(1, 2) + "<PenaltyList><TMPenalty><TMGuid>" + TmHome.Id(2) + "</TMGuid><TMName>A</TMName><Penalty>20</Penalty></TMPenalty></PenaltyList>");
+            TmHome.AddTM(1, "A", "en", "de", false, "Good morning.", "Guten Morgen.");
+            TmHome.AddTM(2, "B", "en", "de", false, "Good morning.", "Guten Morgen!");
+            TMSearch search = new TMSearch();
+            search.OpenAllUsedTMs();
+
+            Assert.Equal(new[] { "100|Good morning.|Guten Morgen!|B", "80|Good morning.|Guten Morgen.|A" }, Lookup(search, "Good morning."));
+            search.CloseAllTMs();
+        }
+
+        [Theory]
+        [InlineData("Hello world.", "100|Hello world.|Hallo Welt.|R")]
+        [InlineData("Hallo Welt.", "100|Hallo Welt.|Hello world.|N,100|Hallo Welt.|Hello world.|R")]
+        public void AReverseLookupTMIsQueriedOnBothSides(string text, string expected)
+        {
+            TmHome.Reset(TmHome.Checked(1, 2) + "<MinMatchRate>90</MinMatchRate>");
+            TmHome.AddTM(1, "R", "de", "en", true, "Hallo Welt.", "Hello world.");
+            TmHome.AddTM(2, "N", "de", "en", false, "Hallo Welt.", "Hello world.");
+            TMSearch search = new TMSearch();
+            search.OpenAllUsedTMs();
+
+            // Equal rates come in no fixed order.
+            Assert.Equal(expected, string.Join(",", Lookup(search, text).OrderBy(h => h, StringComparer.Ordinal)));
+            search.CloseAllTMs();
+        }
+
+        [Fact]
+        public void ATMWithoutFolderIsSkippedSilently()
+        {
+            TmHome.Reset(TmHome.Checked(1, 2));
+            TmHome.AddTM(2, "Local", "en", "de", false, "Yes.", "Ja.");
+            TmHome.AddTM(1, "Remote", "en", "de", false, "Yes.", "Jawohl.");
+            System.IO.File.AppendAllText(System.IO.Path.Combine(TmHome.TMRoot, "tm1", "description.txt"), "\nUrl=http://localhost/tms/remote");
+            TMSearch search = new TMSearch();
+
+            search.OpenAllUsedTMs();
+
+            Assert.True(search.AreTMsOpen);
+            Assert.Equal(new[] { "100|Yes.|Ja.|Local" }, Lookup(search, "Yes."));
+            search.CloseAllTMs();
+        }
+    }
+}
