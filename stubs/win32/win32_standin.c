@@ -965,8 +965,8 @@ EXPORT int SetBkMode(void *hdc, int mode)
     return prev;
 }
 
-/* HFONT -> LOGFONTW (92 bytes). */
-EXPORT intptr_t GetObjectW(void *h, int cb, void *pv)
+/* HFONT -> LOGFONTW (92 bytes), the layout of the edit box's LOGFONT. */
+EXPORT intptr_t GetObject(void *h, int cb, void *pv)
 {
     uint8_t lf[92];
     if (!pv)
@@ -983,11 +983,6 @@ EXPORT intptr_t GetObjectW(void *h, int cb, void *pv)
         return 0;
     memcpy(pv, lf, cb < (int)sizeof(lf) ? cb : (int)sizeof(lf));
     return cb < (int)sizeof(lf) ? cb : (int)sizeof(lf);
-}
-
-EXPORT intptr_t GetObject(void *h, int cb, void *pv)
-{
-    return GetObjectW(h, cb, pv);
 }
 
 EXPORT void *GetStockObject(int i)
@@ -1060,7 +1055,6 @@ EXPORT int InflateRect(RECT *rc, int dx, int dy)
 
 /* ---- user32: cursors, caret, settings ---- */
 static void *cursor;
-static int caret_x, caret_y;
 
 EXPORT void *SetCursor(void *h)
 {
@@ -1087,17 +1081,7 @@ EXPORT int SystemParametersInfoW(unsigned action, unsigned param, void *pv, unsi
     return 1;
 }
 
-EXPORT int SystemParametersInfoA(unsigned action, unsigned param, void *pv, unsigned winIni)
-{
-    return SystemParametersInfoW(action, param, pv, winIni);
-}
-
-EXPORT int SystemParametersInfo(unsigned action, unsigned param, void *pv, unsigned winIni)
-{
-    return SystemParametersInfoW(action, param, pv, winIni);
-}
-
-/* The caret is not drawn; its position is kept. */
+/* No system caret is drawn. */
 EXPORT int CreateCaret(void *hwnd, void *hbm, int w, int h)
 {
     return 1;
@@ -1120,18 +1104,37 @@ EXPORT int HideCaret(void *hwnd)
 
 EXPORT int SetCaretPos(int x, int y)
 {
-    caret_x = x;
-    caret_y = y;
     return 1;
 }
 
-EXPORT int GetCaretPos(int32_t *pt)
+/* ---- user32: windows. Mono's windows live in managed code, out of reach from here: messages,
+ * positions and animations are not done (0 = not handled / failed), and no window holds the
+ * clipboard open. ---- */
+EXPORT intptr_t SendMessageW(void *hwnd, unsigned msg, uintptr_t wParam, intptr_t lParam)
 {
-    if (!pt)
-        return 0;
-    pt[0] = caret_x;
-    pt[1] = caret_y;
-    return 1;
+    return 0;
+}
+
+EXPORT int SetWindowPos(void *hwnd, void *after, int x, int y, int cx, int cy, unsigned flags)
+{
+    return 0;
+}
+
+EXPORT int AnimateWindow(void *hwnd, uint32_t time, uint32_t flags)
+{
+    return 0;
+}
+
+EXPORT void *GetOpenClipboardWindow(void)
+{
+    return NULL;
+}
+
+EXPORT int GetWindowTextW(void *hwnd, WCHAR *buf, int max)
+{
+    if (buf && max > 0)
+        buf[0] = 0;
+    return 0;
 }
 
 /* ---- imm32: no input method, so no input context ---- */
@@ -1179,11 +1182,6 @@ EXPORT int ImmSetCompositionFontW(void *himc, void *lf)
     return 0;
 }
 
-EXPORT int ImmSetCompositionFont(void *himc, void *lf)
-{
-    return 0;
-}
-
 EXPORT int ImmSetCandidateWindow(void *himc, void *form)
 {
     return 0;
@@ -1195,11 +1193,6 @@ EXPORT int ImmSetCompositionWindow(void *himc, void *form)
 }
 
 EXPORT int32_t ImmGetCompositionStringW(void *himc, uint32_t index, void *buf, uint32_t len)
-{
-    return 0;
-}
-
-EXPORT int32_t ImmGetCompositionString(void *himc, uint32_t index, void *buf, uint32_t len)
 {
     return 0;
 }
