@@ -20,6 +20,9 @@ namespace UtilsGUIExample
             string command = args.Length > 0 ? args[0] : "";
             string[] rest = new string[Math.Max(0, args.Length - 1)];
             Array.Copy(args, 1, rest, 0, rest.Length);
+            // The server needs no display.
+            if (command == "server")
+                return LicenseServerDemo.Run(rest);
 
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
@@ -32,8 +35,6 @@ namespace UtilsGUIExample
                     return LicenseListDemo.Run(rest);
                 case "activate":
                     return ActivationDemo.Run(rest);
-                case "server":
-                    return LicenseServerDemo.Run(rest);
                 case "picker":
                     return PickerDemo.Run(rest);
                 default:
