@@ -247,7 +247,7 @@ namespace Bridarix.EditBox
         /// </summary>
         private void confirm()
         {
-            if (superC.Focused)
+            if (superC.ContainsFocus)
             {
                 if (Mode == AutoCompleteBehavior.Intext || Mode == AutoCompleteBehavior.Mixed)
                 {

@@ -1116,7 +1116,7 @@ namespace Bridarix.EditBox
         private bool TagInsMode
         {
             // Tag insertion counts only while the control has focus.
-            get { return TagInsModeGetter == null ? false : TagInsModeGetter() && _superC.Focused; }
+            get { return TagInsModeGetter == null ? false : TagInsModeGetter() && _superC.ContainsFocus; }
         }
 
         private bool HLTooltipsForMarkedText
@@ -1773,7 +1773,7 @@ namespace Bridarix.EditBox
             int charUnderCursor = _uscdata.XYToOffset(e.X, e.Y, out int newX, out int newY, out _lineEnd, out _pointedRTL);
             // In tag insertion mode a left click deletes the tag under the pointer or inserts the
             // tag assigned to that place, and nothing else happens.
-            if (e.Button == MouseButtons.Left && TagInsMode && _superC.Focused)
+            if (e.Button == MouseButtons.Left && TagInsMode && _superC.ContainsFocus)
             {
                 EditContent tagContentUnderMouse;
                 int deletePos;
