@@ -42,6 +42,14 @@ namespace Tests.LookupTool
                 Directory.Delete(TMRoot, true);
             Directory.CreateDirectory(TMRoot);
             File.WriteAllText(Path.Combine(Config, "Bridarix", "Preferences-TMSearchTool.xml"), "<TMSearchToolSettings>" + settingsXml + "</TMSearchToolSettings>");
+            Reload();
+        }
+
+        /// <summary>
+        /// The settings are read from the file again on next use.
+        /// </summary>
+        public static void Reload()
+        {
             typeof(TMSearchToolSettings).GetField("instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
         }
 
