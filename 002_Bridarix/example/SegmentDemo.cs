@@ -28,6 +28,11 @@ namespace Bridarix.EditBox.Example
             form.Text = "Edit box";
             form.ClientSize = new Size(420, 120);
             form.Controls.Add(control);
+            Button close = new Button();
+            close.Text = "Close";
+            close.Location = new Point(335, 85);
+            close.Click += (s, e) => form.Close();
+            form.Controls.Add(close);
             form.Shown += (s, e) => box.SetFocus();
             form.FormClosing += (s, e) => Console.WriteLine("Edited:  " + Describe(box.Segment));
             Application.Run(form);
