@@ -24,6 +24,19 @@ namespace Tests.LookupTool
             return search.DoLookup(text).Select(h => h.MatchRate + "|" + h.SourceText + "|" + h.TargetText + "|" + h.TMName).ToArray();
         }
 
+        /// <summary>
+        /// Runs the message loop until done or the time (ms) is up.
+        /// </summary>
+        private static void Pump(int ms, Func<bool> done)
+        {
+            DateTime end = DateTime.Now.AddMilliseconds(ms);
+            while (!done() && DateTime.Now < end)
+            {
+                Application.DoEvents();
+                System.Threading.Thread.Sleep(20);
+            }
+        }
+
         [Fact]
         public void StartOpensTheWindowAndNamesTheTMThatFailedToOpen()
         {
@@ -47,7 +60,7 @@ namespace Tests.LookupTool
         }
 
         [Fact]
-        public void CopiedTextIsLookedUpAndADoubleClickedHitGoesToTheClipboard()
+        public void CopiedTextIsLookedUpAndADoubleClickedHitGoesToTheClipboardWithoutANewLookup()
         {
             TmHome.Reset(TmHome.Checked(1, 2) + "<MinMatchRate>60</MinMatchRate><ActivateForClipboard>false</ActivateForClipboard>");
             TmHome.AddTM(1, "EN-DE", "en", "de", false, "The printer is out of paper.", "Der Drucker hat kein Papier mehr.", "Open the cover.", "Öffnen Sie die Abdeckung.");
@@ -64,8 +77,13 @@ namespace Tests.LookupTool
                 typeof(Control).GetMethod("OnDoubleClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(hits, new object[] { EventArgs.Empty });
                 Assert.Equal("Der Drucker hat kein Papier.", Clipboard.GetText());
 
-                form.clipboardListener_DataReady("Something else entirely");
-                Assert.Empty(Rows(hits));
+                Label status = TmHome.Find<Label>(form, "lblStatus");
+                Pump(1000, () => false);
+                Assert.Equal("Copied to the clipboard: Der Drucker hat kein Papier.", status.Text);
+
+                Clipboard.SetText("Open the cover.");
+                Pump(5000, () => hits.Items.Count == 1);
+                Assert.Equal(new[] { "100%|Open the cover.|Öffnen Sie die Abdeckung.|EN-DE" }, Rows(hits));
                 form.Close();
             }
         }
