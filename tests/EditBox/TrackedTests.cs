@@ -1,0 +1,81 @@
+using System;
+using System.Collections.Generic;
+using System.Text;
+using System.Windows.Forms;
+using Bridarix.EditBox;
+using MemoQ.CoreStructures;
+using Uniscribe;
+using Xunit;
+
+namespace Tests.EditBox
+{
+    public class TrackedTests
+    {
+        /// <summary>
+        /// x of the end of the box's text (EM_POSFROMCHAR).
+        /// </summary>
+        private static int EndX(IEditBox box)
+        {
+            Control c = (Control)box;
+            Message m = Message.Create(c.Handle, 0x00D6, (IntPtr)box.ContentSize, IntPtr.Zero);
+            c.WindowTarget.OnMessage(ref m);
+            return m.Result.ToInt32() & 0xFFFF;
+        }
+
+        [Fact]
+        public void TrackedBaseIsSetChangedAndRevertedTo()
+        {
+            using (EditBoxHost h = new EditBoxHost(EditBoxHost.Plain("the cat sat")))
+            {
+                EditContent baseContent = h.Box.Content;
+                int plainEnd = EndX(h.Box);
+                h.Box.SetTrackingBase(baseContent, false);
+                Assert.True(h.Box.TrackChanges);
+
+                h.Box.Replace(4, 7, "dog");
+                Assert.Equal("the dog sat", h.Text);
+                // The deleted "cat" stays on the line next to the inserted "dog".
+                Assert.True(EndX(h.Box) > plainEnd);
+
+                h.Box.RevertToBase(baseContent);
+                Assert.Equal("the cat sat", h.Text);
+                Assert.True(h.Box.TrackChanges);
+                Assert.Equal(plainEnd, EndX(h.Box));
+            }
+        }
+
+        /// <summary>
+        /// Content from text where '#' stands for an empty tag named after its position.
+        /// </summary>
+        private static EditContent Content(string text)
+        {
+            List<InlineObject> tags = new List<InlineObject>();
+            StringBuilder sb = new StringBuilder();
+            foreach (char c in text)
+                if (c == '#')
+                    tags.Add(new EbTag(sb.Length, new InlineTag(InlineTagTypes.Empty, "t", null)));
+                else
+                    sb.Append(c);
+            return new EditContent(sb.ToString(), null, tags.ToArray(), null);
+        }
+
+        [Theory]
+        [InlineData("ab", "ax", false, "abx", "=-+")]
+        [InlineData("the cat sat", "the dog sat", false, "the catdog sat", "====---+++====")]
+        [InlineData("cat sat", "cut sat", true, "catcut sat", "---+++====")]
+        [InlineData("cat sat", "cart sat", true, "cart sat", "==+=====")]
+        [InlineData("a b", "x y", true, "ax by", "-+=-+")]
+        [InlineData("a#b", "ab", false, "a#b", "=-=")]
+        [InlineData("ab", "a#b#", false, "a#b#", "=+=+")]
+        public void CreateTrackedKeepsDeletedAndMarksInserted(string oldText, string newText, bool adjustToWords, string expected, string marks)
+        {
+            EditContent t = EditContent.CreateTracked(Content(oldText), Content(newText), adjustToWords);
+            StringBuilder m = new StringBuilder();
+            foreach (Attr a in t.Attrs)
+                m.Append(a.deleted ? '-' : a.inserted ? '+' : '=');
+            Assert.Equal(expected, t.Text.Replace('\uFFFC', '#'));
+            Assert.Equal(marks, m.ToString());
+            Assert.Equal(expected.Split('#').Length - 1, t.Tags.Length);
+        }
+    }
+}
