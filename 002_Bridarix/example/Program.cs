@@ -5,7 +5,6 @@ namespace Bridarix.EditBox.Example
     /// <summary>
     /// EditBoxExample.exe [demo]: with no argument (or "ltr") the box edits an English segment
     /// with tags, with "rtl" a Hebrew one; the box's segment is printed when the form closes.
-    /// "markup": highlights, spelling, autocomplete and tag insertion (MarkupDemo).
     /// </summary>
     static class Program
     {
@@ -20,7 +19,6 @@ namespace Bridarix.EditBox.Example
                 case "rtl":
                     return SegmentDemo.Run(true);
                 // Other demos, one line each:
-                case "markup": return MarkupDemo.Run();
                 case "markup": return MarkupDemo.Run(); // e4: highlights, spelling, autocomplete, tags
                 case "editing": return EditingDemo.Run(); // e3: undo/redo, clipboard, drag and drop, case, tracked changes
                 // (end of other demos)
