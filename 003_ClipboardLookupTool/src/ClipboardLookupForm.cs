@@ -107,6 +107,8 @@ namespace ClipboardLookupTool
           return;
       }
       tmSearch.RefreshPenalties();
+      // A TM that failed before is not reported again, so the old message goes.
+      lblFailedTMs.Visible = false;
       try
       {
         tmSearch.RefreshOpenTMList();
