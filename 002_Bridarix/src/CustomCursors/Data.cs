@@ -45,9 +45,9 @@ namespace CustomCursors
         /// </summary>
         private void createInvisibleCursor()
         {
-            using (Bitmap andImage = new Bitmap(Cursors.IBeam.Size.Width, Cursors.IBeam.Size.Height))
+            using (Bitmap andImage = new Bitmap(IBeamSize.Width, IBeamSize.Height))
             {
-                using (Bitmap combinedImage = new Bitmap(Cursors.IBeam.Size.Width, Cursors.IBeam.Size.Height))
+                using (Bitmap combinedImage = new Bitmap(IBeamSize.Width, IBeamSize.Height))
                 {
                     combinedImage.SetPixel(Cursors.IBeam.HotSpot.X, Cursors.IBeam.HotSpot.Y, Color.Black);
                     using (Graphics grfx = Graphics.FromImage(andImage))
@@ -81,12 +81,12 @@ namespace CustomCursors
 		/// </summary>
 		private void _CreateSelCursor()
 		{
-			using(Bitmap flippedImage = new Bitmap(Cursors.Arrow.Size.Width, Cursors.Arrow.Size.Height))
+			using(Bitmap flippedImage = new Bitmap(ArrowSize.Width, ArrowSize.Height))
 			{
 				using(Graphics graph = Graphics.FromImage(flippedImage))
 				{
 					// flipped
-					Rectangle rect = new Rectangle(new Point(0, 0), Cursors.Arrow.Size);
+					Rectangle rect = new Rectangle(new Point(0, 0), ArrowSize);
 					Cursors.Arrow.Draw(graph, rect);
 
 					flippedImage.RotateFlip(RotateFlipType.RotateNoneFlipX);
@@ -97,7 +97,7 @@ namespace CustomCursors
 					User32.GetIconInfo(intPtr, ref info);
 					// Mirrors the hot spot horizontally, e.g. a 32 px wide arrow with hot spot X 1
 					// gives 31.
-					info.xHotspot = Cursors.Arrow.Size.Width - Cursors.Arrow.HotSpot.X;
+					info.xHotspot = ArrowSize.Width - Cursors.Arrow.HotSpot.X;
 					info.yHotspot = Cursors.Arrow.HotSpot.Y;
 					info.fIcon = false;
 					intPtr = User32.CreateIconIndirect(ref info);
@@ -107,6 +107,10 @@ namespace CustomCursors
 		}
 
         public Cursor SelCursor;
+
+        // Mono reports 0x0 for the standard cursors; the system cursor size stands in then.
+        private static Size IBeamSize { get { return Cursors.IBeam.Size.IsEmpty ? SystemInformation.CursorSize : Cursors.IBeam.Size; } }
+        private static Size ArrowSize { get { return Cursors.Arrow.Size.IsEmpty ? SystemInformation.CursorSize : Cursors.Arrow.Size; } }
 
         private Dictionary<int, CursorMode> CursorModes {get; set;}
         
@@ -221,7 +225,7 @@ namespace CustomCursors
                     {
                         // Label font is 40% of the cursor height in points, e.g. 32 px at 96 dpi
                         // gives 24 pt, times 0.4 = 9.6 pt.
-                        fontSize = (Cursors.IBeam.Size.Height * 72 / graph.DpiX) * 0.4f;
+                        fontSize = (IBeamSize.Height * 72 / graph.DpiX) * 0.4f;
                         using (var f2 = new Font("Tahoma", fontSize))
                         {
                             size = Size.Round(graph.MeasureString(name, f2));
@@ -231,14 +235,14 @@ namespace CustomCursors
 
                 // The label overlaps the I-beam by 10 px horizontally, and the I-beam starts 5 px
                 // above the label's bottom edge.
-                using (Bitmap combinedImage = new Bitmap(Cursors.IBeam.Size.Width + tagOffsetX + size.Width + 2, size.Height + tagOffsetY + Cursors.IBeam.Size.Height))
+                using (Bitmap combinedImage = new Bitmap(IBeamSize.Width + tagOffsetX + size.Width + 2, size.Height + tagOffsetY + IBeamSize.Height))
                 {
                     using (Graphics grfx = Graphics.FromImage(combinedImage))
                     {
                         using (var f2 = new Font("Tahoma", fontSize))
                         {
-                            Rectangle tagRect = new Rectangle(Cursors.IBeam.Size.Width + tagOffsetX, 0, size.Width + 1, size.Height);
-                            Rectangle iBeamRect = new Rectangle(0, tagRect.Height + tagOffsetY, Cursors.IBeam.Size.Width, Cursors.IBeam.Size.Height);
+                            Rectangle tagRect = new Rectangle(IBeamSize.Width + tagOffsetX, 0, size.Width + 1, size.Height);
+                            Rectangle iBeamRect = new Rectangle(0, tagRect.Height + tagOffsetY, IBeamSize.Width, IBeamSize.Height);
 
                             Cursors.IBeam.Draw(grfx, iBeamRect);
                             // Every non-transparent pixel of the drawn I-beam is repainted fully
@@ -350,14 +354,14 @@ namespace CustomCursors
             const float factor = 0.9f;
             Color color = Color.Black;
 
-            using (Bitmap combinedImage = new Bitmap(Cursors.IBeam.Size.Width + tagOffsetX + tag.Image.Width + 2, tag.Image.Height + tagOffsetY + Cursors.IBeam.Size.Height))
+            using (Bitmap combinedImage = new Bitmap(IBeamSize.Width + tagOffsetX + tag.Image.Width + 2, tag.Image.Height + tagOffsetY + IBeamSize.Height))
             {
                 using (Graphics grfx = Graphics.FromImage(combinedImage))
                 {
                     // The tag image is shrunk to 4/5 with integer division, e.g. 40x20 becomes
                     // 33x16 including the extra pixel of width.
-                    Rectangle tagRect = new Rectangle(Cursors.IBeam.Size.Width + tagOffsetX, 0, tag.Image.Width * numC / denC + 1, tag.Image.Height * numC / denC);
-                    Rectangle iBeamRect = new Rectangle(0, tagRect.Height + tagOffsetY, Cursors.IBeam.Size.Width, Cursors.IBeam.Size.Height);
+                    Rectangle tagRect = new Rectangle(IBeamSize.Width + tagOffsetX, 0, tag.Image.Width * numC / denC + 1, tag.Image.Height * numC / denC);
+                    Rectangle iBeamRect = new Rectangle(0, tagRect.Height + tagOffsetY, IBeamSize.Width, IBeamSize.Height);
 
                     Cursors.IBeam.Draw(grfx, iBeamRect);
                     for (int x2 = iBeamRect.Left; x2 < iBeamRect.Left + iBeamRect.Width; ++x2)

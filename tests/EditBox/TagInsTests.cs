@@ -1,0 +1,56 @@
+using System.Drawing;
+using System.Linq;
+using System.Windows.Forms;
+using Bridarix.EditBox;
+using MemoQ.CoreStructures;
+using Xunit;
+
+namespace Tests.EditBox
+{
+    [Collection("EditBoxMarkup")]
+    public class TagInsTests
+    {
+        [Fact]
+        public void ClickInTagModeInsertsTheNextSourceTagAndAClickOnItRemovesIt()
+        {
+            SegmentBuilder b = new SegmentBuilder();
+            b.AppendString("Press ");
+            b.AppendInlineTag(new InlineTag(InlineTagTypes.Opening, "b", null), false, false, false, false, false);
+            b.AppendString("Save now");
+            EditContent source = SegmentConverter.Segment2Content(b.ToSegment());
+
+            using (MarkupBox mb = new MarkupBox("Press Save now"))
+            {
+                int changes = 0;
+                mb.Box.TagInsModeGetter += () => true;
+                mb.Box.GetInsertTags += () => TagHelper.GetNextTagForAllPositions(source, mb.Box.Content);
+                mb.Box.TagInsertedOrRemoved += () => changes++;
+
+                Click(mb, 6);
+                Assert.Equal(1, changes);
+                Assert.Equal("Press \uFFFFSave now".Length, mb.Box.Content.Text.Length);
+                InlineTag tag = mb.Box.Segment.GetInlineTagAtPos(6);
+                Assert.Equal(InlineTagTypes.Opening, tag.TagType);
+
+                Click(mb, 6, 2);
+                Assert.Equal(2, changes);
+                Assert.Equal("Press Save now", mb.Box.Content.Text);
+            }
+        }
+
+        /// <summary>
+        /// The pointer goes over the character, the box picks its cursor (and with it the tag),
+        /// then the left button goes down.
+        /// </summary>
+        private static void Click(MarkupBox mb, int pos, int quarters = 1)
+        {
+            Point p = mb.ScreenPointOf(pos, quarters);
+            Cursor.Position = p;
+            Application.DoEvents();
+            Point c = mb.Control.PointToClient(p);
+            mb.Send(0x0020, mb.Control.Handle.ToInt32(), 1);
+            mb.Send(0x0201, 1, c.X | (c.Y << 16));
+            mb.Send(0x0202, 0, c.X | (c.Y << 16));
+        }
+    }
+}
