@@ -12,7 +12,7 @@ namespace Bridarix.EditBox.Example
     /// redo one step of the box's undo items, Ctrl+C/Ctrl+X/Ctrl+V copy, cut and paste (the box's
     /// own format with tags, and plain text for the field below), Shift+F3 cycles the case of the
     /// word or selection, F9 makes the current text the tracking base, Ctrl+F5 turns tracking off
-    /// and on, F10 reverts to the base. Words drag with the mouse (Ctrl copies). The line below
+    /// and on, F10 reverts to the base, Esc closes. Words drag with the mouse (Ctrl copies). The line below
     /// the box shows the box's segment, since the box itself does not paint under Mono; each
     /// action and the final segment are printed.
     /// </summary>
@@ -106,7 +106,12 @@ namespace Bridarix.EditBox.Example
 
             protected override bool ProcessCmdKey(ref Message msg, Keys keyData)
             {
-                if (!((Control)box).Focused)
+                if (keyData == Keys.Escape)
+                {
+                    Close();
+                    return true;
+                }
+                if (ActiveControl != box)
                     return base.ProcessCmdKey(ref msg, keyData);
                 switch (keyData)
                 {
