@@ -111,6 +111,9 @@ namespace Bridarix.EditBox
         protected override void OnOpened(EventArgs e)
         {
             base.OnOpened(e);
+            // Mono gives a shown drop-down the keyboard; a click on the item hands it back, so
+            // the keys keep going to the edit box.
+            base.OnItemClicked(new ToolStripItemClickedEventArgs(_host));
         }
         protected override void OnClosed(ToolStripDropDownClosedEventArgs e)
         {
