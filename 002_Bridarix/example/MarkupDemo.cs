@@ -54,13 +54,17 @@ namespace Bridarix.EditBox.Example
             Label info = new Label { Location = new Point(10, 60), Size = new Size(460, 40) };
             Button comment = new Button { Text = "Comment", Location = new Point(10, 110), Size = new Size(90, 28) };
             CheckBox tagMode = new CheckBox { Text = "Tag mode", Location = new Point(120, 110), Size = new Size(100, 28) };
-            form.Controls.AddRange(new Control[] { control, info, comment, tagMode });
+            Button close = new Button { Text = "Close", Location = new Point(380, 110), Size = new Size(90, 28) };
+            close.Click += (s, e) => form.Close();
+            form.Controls.AddRange(new Control[] { control, info, comment, tagMode, close });
 
-            int comments = 0;
+            Dictionary<Guid, string> comments = new Dictionary<Guid, string>();
             comment.Click += (s, e) =>
             {
+                Guid key = Guid.NewGuid();
+                comments[key] = "Comment " + (comments.Count + 1);
                 HLObject ho = new HLObject();
-                ho.Add(Guid.NewGuid(), new HLItemText(CommentType, "Comment " + ++comments));
+                ho.Add(key, new HLItemText(CommentType, comments[key]));
                 box.AddHLToSelection(ho);
                 box.SetFocus();
             };
@@ -73,6 +77,9 @@ namespace Bridarix.EditBox.Example
             Timer hover = new Timer { Interval = 300 };
             hover.Tick += (s, e) =>
             {
+                // Edits clear the grammar marks; the text goes for grammar again.
+                if (!box.AllItemsSpellChecked)
+                    box.SendForGrammar(false);
                 Point p = Control.MousePosition;
                 if (!control.RectangleToScreen(control.ClientRectangle).Contains(p))
                     return;
@@ -84,13 +91,15 @@ namespace Bridarix.EditBox.Example
                 string text = sp != null ? string.Format("Misspelt '{0}' at {1}, length {2}", word, sp.Start, sp.Length)
                     : gr != null ? string.Format("Grammar error at {0}, length {1}", gr.Start, gr.Length) : "";
                 if (top != Guid.Empty)
-                    text += (text == "" ? "" : "; ") + "comment " + top;
+                    text += (text == "" ? "" : "; ") + "comment: " + comments[top];
+                if (text != info.Text)
+                    Console.WriteLine("Under the pointer: " + text);
                 info.Text = text;
             };
             form.Shown += (s, e) =>
             {
                 // Results come back through the box's ResultsReady, which needs its window.
-                box.SpellingProvider = new DictionarySpeller(new[] { "press", "save", "to", "keep", "the", "and", "changes", "now" });
+                box.SpellingProvider = new DictionarySpeller(new[] { "press", "save", "to", "keep", "the", "and", "changes", "now", "end", "translation", "translator", "terminology" });
                 box.SetFocus();
                 hover.Start();
             };
@@ -147,7 +156,7 @@ namespace Bridarix.EditBox.Example
         private static Segment TargetSegment()
         {
             SegmentBuilder b = new SegmentBuilder();
-            b.AppendString("Press Save to keep the the chnages ");
+            b.AppendString("Press Save to keep the the chnages");
             return b.ToSegment();
         }
     }
