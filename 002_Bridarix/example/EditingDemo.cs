@@ -36,10 +36,14 @@ namespace Bridarix.EditBox.Example
             form.Text = "Edit box: editing";
             form.StartPosition = FormStartPosition.Manual;
             form.Location = new Point(0, 0);
-            form.ClientSize = new Size(480, 130);
-            Label state = new Label { Location = new Point(10, 60), Size = new Size(460, 36) };
-            TextBox elsewhere = new TextBox { Location = new Point(10, 100), Size = new Size(460, 24) };
-            form.Controls.AddRange(new Control[] { control, state, elsewhere });
+            form.ClientSize = new Size(480, 180);
+            // Under Mono the box gets no paint message; its own drawing is copied here, painted as
+            // a paint message would.
+            System.Reflection.MethodInfo onPaint = typeof(Control).GetMethod("OnPaint", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+            PictureBox mirror = new PictureBox { Location = new Point(10, 56), Size = control.Size, BorderStyle = BorderStyle.FixedSingle };
+            Label state = new Label { Location = new Point(10, 110), Size = new Size(460, 36) };
+            TextBox elsewhere = new TextBox { Location = new Point(10, 150), Size = new Size(460, 24) };
+            form.Controls.AddRange(new Control[] { control, mirror, state, elsewhere });
 
             string last = null;
             Timer show = new Timer { Interval = 200 };
@@ -47,6 +51,12 @@ namespace Bridarix.EditBox.Example
             {
                 string now = SegmentDemo.Describe(box.Segment) + (box.TrackChanges ? "  [tracking]" : "");
                 state.Text = now;
+                Bitmap shot = new Bitmap(control.Width, control.Height);
+                using (Graphics g = Graphics.FromImage(shot))
+                    onPaint.Invoke(control, new object[] { new PaintEventArgs(g, control.ClientRectangle) });
+                if (mirror.Image != null)
+                    mirror.Image.Dispose();
+                mirror.Image = shot;
                 if (now != last)
                     Console.WriteLine("Segment: " + now);
                 last = now;
