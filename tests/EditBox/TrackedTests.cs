@@ -44,6 +44,17 @@ namespace Tests.EditBox
             }
         }
 
+        [Fact]
+        public void JamoInTheBoxComeOutOfTheSegmentAsSyllablesWithTagsMoved()
+        {
+            SegmentBuilder b = new SegmentBuilder();
+            b.AppendString("\u1112\u1161\u11AB\u1100\u1173\u11AF");
+            b.AppendInlineTag(new InlineTag(InlineTagTypes.Empty, "x", null), false, false, false, false, false);
+            b.AppendString("\u1100\u1161");
+            using (EditBoxHost h = new EditBoxHost(b.ToSegment()))
+                Assert.Equal("\uD55C\uAE00<x/>\uAC00", h.Text);
+        }
+
         /// <summary>
         /// Content from text where '#' stands for an empty tag named after its position.
         /// </summary>
