@@ -379,7 +379,7 @@ EXPORT HRESULT ScriptItemize(const WCHAR *pwcInChars, int cInChars, int cMaxItem
         }
     }
     for (int i = 1; i + 1 < n; i++)
-        if (!dir[i] && strchr(",.:/+-", pwcInChars[i]) && is_digit(pwcInChars[i - 1]) && is_digit(pwcInChars[i + 1])
+        if (!dir[i] && pwcInChars[i] < 0x80 && pwcInChars[i] && strchr(",.:/+-", pwcInChars[i]) && is_digit(pwcInChars[i - 1]) && is_digit(pwcInChars[i + 1])
             && lev[i - 1] == lev[i + 1]) {
             lev[i] = lev[i - 1];
             dir[i] = dir[i - 1];
@@ -508,7 +508,7 @@ EXPORT HRESULT ScriptShape(void *hdc, void **psc, const WCHAR *pwcChars, int cCh
     return S_OK;
 }
 
-/* Measured advances of single characters, per font, in blocks of 256 (NaN = not measured yet). */
+/* Measured advances of single characters, per font, in blocks of 256 (-1 = not measured yet). */
 typedef struct { void *font; float size; int style; float *blk[256]; } CACHE;
 
 static void cache_free(CACHE *c)
