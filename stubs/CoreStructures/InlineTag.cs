@@ -68,11 +68,6 @@ namespace MemoQ.CoreStructures
         public InlineTagTypes TagType { get; private set; }
         public string Name { get; private set; }
 
-        public AttrValPair[] Attributes
-        {
-            get { return (AttrValPair[])attributes.Clone(); }
-        }
-
         public static bool Equals(InlineTag a, InlineTag b, AttributeComparisonLevel level)
         {
             if (ReferenceEquals(a, b))

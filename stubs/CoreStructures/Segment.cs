@@ -79,7 +79,6 @@ namespace MemoQ.CoreStructures
         internal byte Format;
         internal bool Structural;
 
-        public char Char { get; internal set; }
         public bool IsMarker { get { return (Format & 0x20) != 0; } }
         public bool IsStructuralTag { get { return IsMarker && Structural; } }
         public bool IsFmtBold { get { return (Format & 0x01) != 0; } }
@@ -132,31 +131,18 @@ namespace MemoQ.CoreStructures
         /// </summary>
         public void BackPropFormatsToTags()
         {
-            byte next = 0;
-            bool found = false;
+            int last = chars.FindLastIndex(fc => !fc.IsMarker);
+            if (last < 0)
+                return;
+            byte fmt = chars[last].Format;
             for (int i = chars.Count - 1; i >= 0; --i)
             {
                 FormattedChar fc = chars[i];
                 if (!fc.IsMarker)
+                    fmt = fc.Format;
+                else
                 {
-                    next = fc.Format;
-                    found = true;
-                }
-                else if (found)
-                {
-                    fc.Format = (byte)(next | 0x20);
-                    chars[i] = fc;
-                }
-            }
-            byte prev = 0;
-            for (int i = 0; i < chars.Count; ++i)
-            {
-                FormattedChar fc = chars[i];
-                if (!fc.IsMarker)
-                    prev = fc.Format;
-                else if (i > 0 && !hasTextAfter(i))
-                {
-                    fc.Format = (byte)(prev | 0x20);
+                    fc.Format = (byte)(fmt | 0x20);
                     chars[i] = fc;
                 }
             }
@@ -167,18 +153,10 @@ namespace MemoQ.CoreStructures
             return new Segment(text.ToString(), chars.ToArray(), new Dictionary<int, InlineTag>(inlineTags));
         }
 
-        private bool hasTextAfter(int pos)
-        {
-            for (int i = pos + 1; i < chars.Count; ++i)
-                if (!chars[i].IsMarker)
-                    return true;
-            return false;
-        }
-
         private void add(char c, byte fmt, bool structural)
         {
             text.Append(c);
-            chars.Add(new FormattedChar { Char = c, Format = fmt, Structural = structural });
+            chars.Add(new FormattedChar { Format = fmt, Structural = structural });
         }
 
         private static byte formatBits(bool bold, bool italic, bool underline, bool super, bool sub)
