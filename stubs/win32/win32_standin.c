@@ -770,17 +770,6 @@ EXPORT HRESULT ScriptXtoCP(int iX, int cChars, int cGlyphs, const uint16_t *pwLo
     return S_OK;
 }
 
-EXPORT HRESULT ScriptFreeCache(CACHE **psc)
-{
-    if (psc && *psc) {
-        LOCK;
-        cache_free(*psc);
-        *psc = NULL;
-        UNLOCK;
-    }
-    return S_OK;
-}
-
 /* ---- gdi32 ---- */
 typedef struct { int32_t left, top, right, bottom; } RECT;
 
