@@ -32,10 +32,15 @@ namespace Tests.EditBox
                 h.Box.SetTrackingBase(baseContent, false);
                 Assert.True(h.Box.TrackChanges);
 
-                h.Box.Replace(4, 7, "dog");
-                Assert.Equal("the dog sat", h.Text);
-                // The deleted "cat" stays on the line next to the inserted "dog".
+                h.Box.Replace(8, 11, "ran");
+                Assert.Equal("the cat ran", h.Text);
+                // The deleted "sat" stays on the line next to the inserted "ran"; positions before
+                // it stay effective.
                 Assert.True(EndX(h.Box) > plainEnd);
+                h.Box.SetSelection(4, 7);
+                Assert.Equal(4, h.Box.SelStart);
+                h.Box.ReplaceSel("dog");
+                Assert.Equal("the dog ran", h.Text);
 
                 h.Box.RevertToBase(baseContent);
                 Assert.Equal("the cat sat", h.Text);

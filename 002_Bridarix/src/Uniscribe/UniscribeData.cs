@@ -1909,7 +1909,7 @@ namespace Uniscribe
 			for (int i = 0; i < _itemList.Count; i++) {
 				Item item = _LogicalItem(i);
 				for (int k = 0; k < item.Len; k++) {
-					if (i + k == pos) {
+					if (item.Pos + k == pos) {
 						return pos;
 					}
 					if (item.Attr(k).deleted) {
@@ -1926,7 +1926,7 @@ namespace Uniscribe
 			for (int i = 0; i < _itemList.Count; i++) {
 				Item item = _LogicalItem(i);
 				for (int k = 0; k < item.Len; k++) {
-					if (item.Attr(k).deleted) {
+					if (item.Pos + k < pos && item.Attr(k).deleted) {
 						del++;
 					}
 				}
