@@ -50,6 +50,24 @@ namespace Tests.EditBox
         }
 
         [Fact]
+        public void AcceptedChangesKeepHighlightsOnTheirCharacters()
+        {
+            using (EditBoxHost h = new EditBoxHost(EditBoxHost.Plain("the cat sat")))
+            {
+                h.Box.SetTrackingBase(h.Box.Content, false);
+                h.Box.Replace(4, 7, "dog");
+                HLObject comment = new HLObject();
+                comment.Add(Guid.NewGuid(), new HLItemText(9, "Comment"));
+                h.Box.SetSelection(8, 11);
+                h.Box.AddHLToSelection(comment);
+
+                h.Box.TrackChanges = false;
+                Assert.Equal(11, h.Box.HLList.Length);
+                Assert.Equal("Comment", h.Box.HLList[8].TooltipText(true));
+            }
+        }
+
+        [Fact]
         public void JamoInTheBoxComeOutOfTheSegmentAsSyllablesWithTagsMoved()
         {
             SegmentBuilder b = new SegmentBuilder();

@@ -703,6 +703,9 @@ namespace Bridarix.EditBox
             get { return _trackChanges; }
             set
             {
+                // Highlights of tracked-deleted characters go with them when changes are accepted.
+                if (_uscdata != null && _trackChanges && !value)
+                    _HL = new List<HLObject>(HLList);
                 _trackChanges = value;
                 if (_uscdata != null && !_trackChanges)
                 {
@@ -733,7 +736,10 @@ namespace Bridarix.EditBox
             {
                 ACKill();
                 if (_uscdata != null && TrackChanges)
+                {
+                    _HL = new List<HLObject>(HLList);
                     _uscdata.AcceptAllTrackedChanges();
+                }
                 EditContent tracked = EditContent.CreateTracked(content, getContentEff(), adjustToWords);
                 SetContent(tracked, RTL);
                 TrackChanges = true;
