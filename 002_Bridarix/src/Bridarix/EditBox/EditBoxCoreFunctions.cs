@@ -1745,8 +1745,9 @@ namespace Bridarix.EditBox
                     }
                     // For a move, the source is deleted after the insert. When the drop lies
                     // before the source, the source range shifts by the inserted length; otherwise
-                    // the caret and selection shift back. Example: source 10-15 and 5 characters
-                    // dropped at 3 mean 15-20 is deleted.
+                    // the caret and selection shift back by what the deletion removed, which with
+                    // tracking (deleted text stays) can be nothing. Example: source 10-15 and 5
+                    // characters dropped at 3 mean 15-20 is deleted.
                     if (isMove)
                     {
                         int ip = host._InsPos;
@@ -1757,14 +1758,15 @@ namespace Bridarix.EditBox
                             draggableStart += deltaLen;
                             draggableEnd += deltaLen;
                         }
-                        else
-                        {
-                            ip -= deltaLen;
-                            sb -= deltaLen;
-                            se -= deltaLen;
-                        }
+                        int size = host._ContentSize;
                         host._actualURDisplayText = host._GetActionText(Actions.MOVE);
                         host._Replace(draggableStart, draggableEnd, "");
+                        if (dropPos > draggableEnd)
+                        {
+                            ip -= size - host._ContentSize;
+                            sb -= size - host._ContentSize;
+                            se -= size - host._ContentSize;
+                        }
                         host._SetCaret(ip);
                         host._SetSelection(sb, se);
                     }
