@@ -31,8 +31,8 @@ namespace Tests.EditBox
         public void GermanSharpSBecomesSSInCapitalsAndTheTagAfterItMoves()
         {
             IEditBox box = EditBoxFactory.Create(new Language("ger-DE"));
-            box.GraphicsProvider = new Provider();
-            box.AppearanceOptions = new Provider();
+            box.GraphicsProvider = new GraphicsProvider();
+            box.AppearanceOptions = new Appearance();
             box.MaxHeight = 100;
             box.SetSize(300, 30);
             SegmentBuilder b = new SegmentBuilder();
@@ -63,15 +63,6 @@ namespace Tests.EditBox
         public void CaseRulesFollowTheLanguage(string language, string text, Case.State state, string expected)
         {
             Assert.Equal(expected, new Case(new Language(language)).Toggled(text, state));
-        }
-
-        private class Provider : IGraphicsProvider, IAppearanceOptions
-        {
-            public bool ShowNonPrintable => false;
-            public InlineTagShowState InlineTagShowState => InlineTagShowState.KeepKnown;
-            public Font BaseFont { get; } = new Font("DejaVu Sans", 11f);
-            public string CJKFontFace => "DejaVu Sans";
-            public Color GetColor(EditBoxColors ebColor) => Color.Transparent;
         }
     }
 }

@@ -106,20 +106,24 @@ namespace Tests.EditBox
             _form.Dispose();
         }
 
-        private class GraphicsProvider : IGraphicsProvider
-        {
-            public bool ShowNonPrintable => false;
-            public InlineTagShowState InlineTagShowState => InlineTagShowState.KeepKnown;
-            public Font BaseFont { get; } = new Font("DejaVu Sans", 11f);
-            public string CJKFontFace => "DejaVu Sans";
-        }
+    }
 
-        private class Appearance : IAppearanceOptions
+    /// <summary>
+    /// What a caller hands in to every test box: the font and the colours.
+    /// </summary>
+    internal class GraphicsProvider : IGraphicsProvider
+    {
+        public bool ShowNonPrintable => false;
+        public InlineTagShowState InlineTagShowState => InlineTagShowState.KeepKnown;
+        public Font BaseFont { get; } = new Font("DejaVu Sans", 11f);
+        public string CJKFontFace => "DejaVu Sans";
+    }
+
+    internal class Appearance : IAppearanceOptions
+    {
+        public Color GetColor(EditBoxColors ebColor)
         {
-            public Color GetColor(EditBoxColors ebColor)
-            {
-                return Color.Transparent;
-            }
+            return ebColor == EditBoxColors.Text ? Color.Black : ebColor == EditBoxColors.Background0 ? Color.White : Color.Transparent;
         }
     }
 

@@ -30,8 +30,8 @@ namespace Tests.EditBox
         public MarkupBox(string text)
         {
             Box = EditBoxFactory.Create(new Language("eng-US"));
-            Box.GraphicsProvider = new Graphics();
-            Box.AppearanceOptions = new Colors();
+            Box.GraphicsProvider = new GraphicsProvider();
+            Box.AppearanceOptions = new Appearance();
             Box.MaxHeight = 100;
             Box.SetSize(400, 40);
             Box.SetContent(new EditContent(text), false);
@@ -75,22 +75,6 @@ namespace Tests.EditBox
         public void Dispose()
         {
             Form.Dispose();
-        }
-
-        private class Graphics : IGraphicsProvider
-        {
-            public bool ShowNonPrintable { get { return false; } }
-            public InlineTagShowState InlineTagShowState { get { return InlineTagShowState.KeepKnown; } }
-            public Font BaseFont { get; } = new Font("DejaVu Sans", 11f);
-            public string CJKFontFace { get { return "DejaVu Sans"; } }
-        }
-
-        private class Colors : IAppearanceOptions
-        {
-            public Color GetColor(EditBoxColors ebColor)
-            {
-                return ebColor == EditBoxColors.Text ? Color.Black : ebColor == EditBoxColors.Background0 ? Color.White : Color.Transparent;
-            }
         }
     }
 

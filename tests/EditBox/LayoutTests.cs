@@ -15,22 +15,6 @@ namespace Tests.EditBox
     /// </summary>
     public class LayoutTests
     {
-        private class Provider : IGraphicsProvider
-        {
-            public bool ShowNonPrintable { get { return false; } }
-            public InlineTagShowState InlineTagShowState { get { return InlineTagShowState.KeepKnown; } }
-            public Font BaseFont { get; } = new Font("DejaVu Sans", 11f);
-            public string CJKFontFace { get { return "DejaVu Sans"; } }
-        }
-
-        private class Colors : IAppearanceOptions
-        {
-            public Color GetColor(EditBoxColors ebColor)
-            {
-                return ebColor == EditBoxColors.Text ? Color.Black : ebColor == EditBoxColors.Background0 ? Color.White : Color.Transparent;
-            }
-        }
-
         /// <summary>
         /// Paints the box as a WM_PAINT on Windows does (under Mono a RichTextBox subclass gets no
         /// OnPaint); painting records the selection's rectangle.
@@ -65,8 +49,8 @@ namespace Tests.EditBox
         public void ClickOnACharacterPutsTheCaretOnItsNearerEdgeOnEveryLine(bool rtl, string before, string tagged, string after)
         {
             IEditBox box = EditBoxFactory.Create(new Language(rtl ? "heb-IL" : "eng-US"));
-            box.GraphicsProvider = new Provider();
-            box.AppearanceOptions = new Colors();
+            box.GraphicsProvider = new GraphicsProvider();
+            box.AppearanceOptions = new Appearance();
             box.MaxHeight = 100;
             box.SetSize(150, 100);
             EditContent content = Content(before, tagged, after);
