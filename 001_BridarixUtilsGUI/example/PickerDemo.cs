@@ -5,7 +5,7 @@ using Bridarix.Utils.GUI.DirectoryServices.MemoQ.TSConfiguration.EditionPolicy;
 namespace UtilsGUIExample
 {
     /// <summary>
-    /// The directory object picker (J4): a computer scope for users and groups (users only with the
+    /// The directory object picker: a computer scope for users and groups (users only with the
     /// argument "users"), multi-select; prints each selection or the cancel.
     /// </summary>
     internal static class PickerDemo

@@ -18,10 +18,8 @@ namespace Bridarix.EditBox.Example
                     return SegmentDemo.Run(false);
                 case "rtl":
                     return SegmentDemo.Run(true);
-                // Other demos, one line each:
-                case "markup": return MarkupDemo.Run(); // e4: highlights, spelling, autocomplete, tags
-                case "editing": return EditingDemo.Run(); // e3: undo/redo, clipboard, drag and drop, case, tracked changes
-                // (end of other demos)
+                case "markup": return MarkupDemo.Run(); // highlights, spelling, autocomplete, tags
+                case "editing": return EditingDemo.Run(); // undo/redo, clipboard, drag and drop, case, tracked changes
                 default:
                     Console.Error.WriteLine("Unknown demo: " + demo);
                     return 2;

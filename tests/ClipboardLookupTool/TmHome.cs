@@ -24,7 +24,7 @@ namespace Tests.LookupTool
 
         static TmHome()
         {
-            string home = Path.Combine(Path.GetTempPath(), "c3tests-" + Guid.NewGuid().ToString("N"));
+            string home = Path.Combine(Path.GetTempPath(), "lookuptests-" + Guid.NewGuid().ToString("N"));
             Config = Path.Combine(home, "config");
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Config);
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(home, "data"));

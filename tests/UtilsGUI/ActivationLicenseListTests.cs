@@ -34,7 +34,7 @@ namespace Tests.UtilsGUI
     }
 
     /// <summary>
-    /// The licence list (J1) through ActivationLicenseListControl on a shown form.
+    /// The licence list through ActivationLicenseListControl on a shown form.
     /// </summary>
     [Collection("Activation")]
     public class ActivationLicenseListTests

@@ -12,7 +12,7 @@ using Xunit;
 namespace Tests.UtilsGUI
 {
     /// <summary>
-    /// Online activation (J2) against the licence-server stand-in, which always refuses.
+    /// Online activation against the licence-server stand-in, which always refuses.
     /// </summary>
     [Collection("Activation")]
     public class ActivationOnlineTests

@@ -8,7 +8,7 @@ using Xunit;
 namespace Tests.UtilsGUI
 {
     /// <summary>
-    /// The directory object picker (J4) through DirectoryObjectDialog, answered by the native
+    /// The directory object picker through DirectoryObjectDialog, answered by the native
     /// stand-in: it picks the accounts BRIDARIX_PICK names among this machine's users and groups.
     /// Needs libole32.so on LD_LIBRARY_PATH and the X display.
     /// </summary>
