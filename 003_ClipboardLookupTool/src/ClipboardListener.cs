@@ -36,7 +36,9 @@ namespace ClipboardLookupTool
     public void SetTextToClipboard(string text)
     {
       lastText = text;
-      Clipboard.SetText(text);
+      // Not SetText: under Mono that also offers a serialised format, and a later copy by another
+      // program is then read as one and throws.
+      Clipboard.SetDataObject(text);
     }
 
     /// <summary>

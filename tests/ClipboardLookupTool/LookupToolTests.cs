@@ -75,16 +75,37 @@ namespace Tests.LookupTool
 
                 hits.Items[1].Selected = true;
                 typeof(Control).GetMethod("OnDoubleClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(hits, new object[] { EventArgs.Empty });
-                Assert.Equal("Der Drucker hat kein Papier.", Clipboard.GetText());
-
                 Label status = TmHome.Find<Label>(form, "lblStatus");
                 Pump(1000, () => false);
                 Assert.Equal("Copied to the clipboard: Der Drucker hat kein Papier.", status.Text);
+                Assert.Equal("Der Drucker hat kein Papier.", XClip("-o"));
 
-                Clipboard.SetText("Open the cover.");
+                XClip("-i", "Open the cover.");
                 Pump(5000, () => hits.Items.Count == 1);
                 Assert.Equal(new[] { "100%|Open the cover.|Öffnen Sie die Abdeckung.|EN-DE" }, Rows(hits));
                 form.Close();
+            }
+        }
+
+        /// <summary>
+        /// Runs xclip with the arguments (and the text on its input, when given) while the message
+        /// loop runs, so this process can answer it as the clipboard's owner; returns its output.
+        /// </summary>
+        private static string XClip(string args, string input = null)
+        {
+            var start = new System.Diagnostics.ProcessStartInfo("xclip", "-selection clipboard " + args) { UseShellExecute = false, RedirectStandardInput = input != null, RedirectStandardOutput = input == null };
+            using (var xclip = System.Diagnostics.Process.Start(start))
+            {
+                System.Threading.Tasks.Task<string> output = System.Threading.Tasks.Task.FromResult("");
+                if (input == null)
+                    output = xclip.StandardOutput.ReadToEndAsync();
+                else
+                {
+                    xclip.StandardInput.Write(input);
+                    xclip.StandardInput.Close();
+                }
+                Pump(5000, () => xclip.HasExited);
+                return output.Result;
             }
         }
 
