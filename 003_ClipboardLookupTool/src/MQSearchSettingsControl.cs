@@ -325,7 +325,8 @@ namespace ClipboardLookupTool
            
             loadSettingsToUI();
             dgrvTMPenalties.DataSource = penaltySourceData;
-            dgrvTMs.DataSource = usedTMsSourceData;
+            filterTMDataSource();
+            dgrvTMs.DataSource = bsTMList;
         }
 
         /// <summary>
@@ -427,6 +428,7 @@ namespace ClipboardLookupTool
             // The guid must belong to a TM in allTMData.
             TMData original = allTMData.Find(tmData => tmData.TMInfo.Guid == guid);
             TMData result = new TMData(original.TMInfo);
+            result.Penalty = original.Penalty;
             TMPenalty penalty = null;
             if (penaltySourceData != null)
                 if ((penalty=penaltySourceData.Find(p => p.TMGuid == guid)) != null)
@@ -473,9 +475,9 @@ namespace ClipboardLookupTool
 
         private void llSelectAll_Click(object sender, EventArgs e)
         {
-            // If every TM is already checked, the link clears them all; otherwise it checks all. A
-            // null or empty list counts as zero unchecked, so it clears.
-            if (countNotUsedTMs(usedTMsSourceData) == 0)
+            // If every TM the filter shows is already checked, the link clears them; otherwise it
+            // checks them. A null or empty list counts as zero unchecked, so it clears.
+            if (countNotUsedTMs(bsTMList.DataSource as List<TMDisplayData>) == 0)
                 selectAllTMs(false);
             else
                 selectAllTMs(true);
@@ -483,8 +485,8 @@ namespace ClipboardLookupTool
         
         private void selectAllTMs(bool setToSelected)
         {
-            // Only rows in the current language filter are changed, while the count above covers
-            // every TM.
+            // Only rows in the current language filter are changed, the same rows the count above
+            // covers.
             foreach (DataGridViewRow row in dgrvTMs.Rows)
             {
                 row.Cells["colSearch"].Value = setToSelected;

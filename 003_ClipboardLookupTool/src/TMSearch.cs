@@ -217,10 +217,11 @@ namespace ClipboardLookupTool
     }
 
     /// <summary>
-    /// Leaves the list empty, so OpenAllUsedTMs may be called again afterwards.
+    /// Leaves the lists empty, so OpenAllUsedTMs may be called again afterwards.
     /// </summary>
     public void CloseAllTMs()
     {
+      badTMs.Clear();
       for (int i = 0; i < translationMemories.Count; i++)
       {
         if (translationMemories[i] != null)
@@ -296,9 +297,9 @@ namespace ClipboardLookupTool
       {
         byte penalty;
         TMPenalty pen;
-        // The penalty is matched by TM name, not guid; a TM with no entry gets 0, and TMs sharing
-        // a name get the first entry's penalty.
-        if ((pen = TMSearchToolSettings.Instance.PenaltyList.Find(t => t.TMName == info.Name)) != null)
+        // The penalty is matched by TM guid, as the settings dialog saves it; a TM with no entry
+        // gets 0.
+        if ((pen = TMSearchToolSettings.Instance.PenaltyList.Find(t => t.TMGuid == info.Guid)) != null)
         {
           penalty = pen.Penalty;
         }

@@ -58,7 +58,7 @@ namespace ClipboardLookupTool
     }
 
     /// <summary>
-    /// TMs are chosen here by guid, while PenaltyList entries are looked up by name.
+    /// TMs are chosen here by guid, and PenaltyList entries are looked up by guid too.
     /// </summary>
     public List<Guid> CheckedTMs = new List<Guid>();
     public string SourceLangCode = "";

@@ -110,16 +110,32 @@ namespace Tests.LookupTool
         }
 
         [Fact]
-        public void PenaltiesGoByTMNameAndHitsComeBestFirst()
+        public void PenaltiesGoByTMGuidAndHitsComeBestFirst()
         {
-            // The penalty entry carries another TM's guid: only its name counts.
-            TmHome.Reset(TmHome.Checked(1, 2) + "<PenaltyList><TMPenalty><TMGuid>" + TmHome.Id(2) + "</TMGuid><TMName>A</TMName><Penalty>20</Penalty></TMPenalty></PenaltyList>");
+            // The penalty entry was saved before TM 1 was renamed: only its guid counts.
+            TmHome.Reset(TmHome.Checked(1, 2) + "<PenaltyList><TMPenalty><TMGuid>" + TmHome.Id(1) + "</TMGuid><TMName>Old name</TMName><Penalty>20</Penalty></TMPenalty></PenaltyList>");
             TmHome.AddTM(1, "A", "en", "de", false, "Good morning.", "Guten Morgen.");
             TmHome.AddTM(2, "B", "en", "de", false, "Good morning.", "Guten Morgen!");
             TMSearch search = new TMSearch();
             search.OpenAllUsedTMs();
 
             Assert.Equal(new[] { "100|Good morning.|Guten Morgen!|B", "80|Good morning.|Guten Morgen.|A" }, Lookup(search, "Good morning."));
+            search.CloseAllTMs();
+        }
+
+        [Fact]
+        public void AfterCloseAllTMsTheNextOpenReportsTheBrokenTMAgainAndOpensTheGoodOne()
+        {
+            TmHome.Reset(TmHome.Checked(1, 2));
+            TmHome.AddTM(1, "Broken", "en", "de", false, null);
+            TmHome.AddTM(2, "Good", "en", "de", false, "Yes.", "Ja.");
+            TMSearch search = new TMSearch();
+            Assert.Equal("Broken", Assert.ThrowsAny<Exception>(() => search.OpenAllUsedTMs()).Message);
+            search.CloseAllTMs();
+
+            Assert.Equal("Broken", Assert.ThrowsAny<Exception>(() => search.OpenAllUsedTMs()).Message);
+
+            Assert.Equal(new[] { "100|Yes.|Ja.|Good" }, Lookup(search, "Yes."));
             search.CloseAllTMs();
         }
 

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using ClipboardLookupTool;
 using Xunit;
@@ -88,6 +89,60 @@ namespace Tests.LookupTool
                 Select(TmHome.Find<ComboBox>(control, "cmbTarget"), target);
 
                 Assert.Equal(expected, string.Join(",", Names(TmHome.Find<DataGridView>(control, "dgrvTMs"))));
+            });
+        }
+
+        [Fact]
+        public void OnReopenTheSavedLanguageFilterNarrowsTheTMList()
+        {
+            TmHome.Reset("<SourceLangCode>de</SourceLangCode>");
+            TmHome.AddTM(1, "EN-DE", "en", "de", false);
+            TmHome.AddTM(2, "DE-EN", "de", "en", false);
+            InHost(control =>
+            {
+                Assert.Equal("German", TmHome.Find<ComboBox>(control, "cmbSource").Text);
+                Assert.Equal(new[] { "DE-EN" }, Names(TmHome.Find<DataGridView>(control, "dgrvTMs")));
+            });
+        }
+
+        [Fact]
+        public void SelectAllWorksOnTheRowsTheFilterShows()
+        {
+            TmHome.Reset(TmHome.Checked(1));
+            TmHome.AddTM(1, "EN-DE", "en", "de", false);
+            TmHome.AddTM(2, "EN-FR", "en", "fr", false);
+            InHost(control =>
+            {
+                Select(TmHome.Find<ComboBox>(control, "cmbTarget"), "German");
+                DataGridView tms = TmHome.Find<DataGridView>(control, "dgrvTMs");
+                Control selectAll = TmHome.Find<Control>(control, "llSelectAll");
+                MethodInfo click = typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance);
+
+                click.Invoke(selectAll, new object[] { EventArgs.Empty });
+                Assert.Equal(false, tms.Rows[0].Cells["colSearch"].Value);
+                click.Invoke(selectAll, new object[] { EventArgs.Empty });
+                Assert.Equal(true, tms.Rows[0].Cells["colSearch"].Value);
+            });
+        }
+
+        [Fact]
+        public void ATMTickedAgainKeepsItsSavedPenalty()
+        {
+            TmHome.Reset(TmHome.Checked(1) + "<PenaltyList><TMPenalty><TMGuid>" + TmHome.Id(1) + "</TMGuid><TMName>EN-DE</TMName><Penalty>20</Penalty></TMPenalty></PenaltyList>");
+            TmHome.AddTM(1, "EN-DE", "en", "de", false);
+            InHost(control =>
+            {
+                DataGridView tms = TmHome.Find<DataGridView>(control, "dgrvTMs");
+                DataGridView penalties = TmHome.Find<DataGridView>(control, "dgrvTMPenalties");
+                TabControl tabs = TmHome.Find<TabControl>(control, "tabSettings");
+                tms.Rows[0].Cells["colSearch"].Value = false;
+                tabs.SelectedIndex = 1;
+                Assert.Equal(0, penalties.Rows.Count);
+                tabs.SelectedIndex = 0;
+                tms.Rows[0].Cells["colSearch"].Value = true;
+                tabs.SelectedIndex = 1;
+
+                Assert.Equal((byte)20, penalties.Rows[0].Cells["colPenalty"].Value);
             });
         }
 
