@@ -7,7 +7,8 @@ namespace UtilsGUIExample
 {
     /// <summary>
     /// Shows the activator's licences in ActivationLicenseListControl and prints each selected
-    /// licence to standard output.
+    /// licence to standard output. The arguments name the control's Hide... settings to set
+    /// (HideDifferentVersion, HideExpired, HideAddin).
     /// </summary>
     internal static class LicenseListDemo
     {
@@ -21,6 +22,9 @@ namespace UtilsGUIExample
             form.Controls.Add(list);
 
             list.Activator = ActivatorRuntime.ActivationProvider.Activator;
+            list.HideDifferentVersion = Array.IndexOf(args, "HideDifferentVersion") >= 0;
+            list.HideExpired = Array.IndexOf(args, "HideExpired") >= 0;
+            list.HideAddin = Array.IndexOf(args, "HideAddin") >= 0;
             list.FillLicenseData();
             list.SelectedIndexChanged += delegate
             {

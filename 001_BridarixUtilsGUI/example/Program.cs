@@ -7,7 +7,8 @@ namespace UtilsGUIExample
 {
     /// <summary>
     /// Example program for the library. The first argument names the demo:
-    ///   list                          the licence list; the selected licence is printed
+    ///   list [HideDifferentVersion] [HideExpired] [HideAddin]
+    ///                                 the licence list; the selected licence is printed
     ///   activate URL [SERIAL [NAME]]  online activation against the licence server at URL
     ///   server PORT [REQUESTS]        the licence-server stand-in on the loopback address
     /// Each demo is a class with "static int Run(string[] args)" taking the remaining arguments.
@@ -38,7 +39,7 @@ namespace UtilsGUIExample
                 case "picker":
                     return PickerDemo.Run(rest);
                 default:
-                    Console.Error.WriteLine("Usage: Example.exe list | activate URL [SERIAL [NAME]] | server PORT [REQUESTS]");
+                    Console.Error.WriteLine("Usage: Example.exe list [HideDifferentVersion] [HideExpired] [HideAddin] | activate URL [SERIAL [NAME]] | server PORT [REQUESTS]");
                     return 2;
             }
         }

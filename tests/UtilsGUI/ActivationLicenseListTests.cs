@@ -83,15 +83,41 @@ namespace Tests.UtilsGUI
                 Assert.Equal("a,b,c", Rows(lv, 5));
                 onColumnClick.Invoke(lv, new object[] { new ColumnClickEventArgs(5) });
                 Assert.Equal("c,b,a", Rows(lv, 5));
-                // Culture compare of the text: "10.0" before "8.0" before "9.0".
                 onColumnClick.Invoke(lv, new object[] { new ColumnClickEventArgs(1) });
-                Assert.Equal("10.0,8.0,9.0", Rows(lv, 1));
+                Assert.Equal("8.0,9.0,10.0", Rows(lv, 1));
+                onColumnClick.Invoke(lv, new object[] { new ColumnClickEventArgs(1) });
+                Assert.Equal("10.0,9.0,8.0", Rows(lv, 1));
 
                 object sender = null;
                 control.SelectedIndexChanged += (s, e) => sender = s;
                 lv.Items[1].Selected = true;
-                Assert.Same(activator.Valid[1], control.GetSelectedLicense());
+                Assert.Same(activator.Valid[0], control.GetSelectedLicense());
                 Assert.Same(lv, sender);
+            }
+        }
+
+        [Theory]
+        [InlineData("HideDifferentVersion", "same,expired,addin,invalid expired")]
+        [InlineData("HideExpired", "same,older,addin,invalid expired")]
+        [InlineData("HideAddin", "same,older,expired,invalid expired")]
+        public void TheHideSettingsLeaveOutTheirLicences(string setting, string expected)
+        {
+            // The main product version is 10.0; an invalid licence past its expiry shows as invalid.
+            var activator = new ListActivator
+            {
+                Valid = new[] { Lic(10, EditionType.Standard, null, "same"), Lic(9, EditionType.Standard, null, "older"), Lic(10, EditionType.Standard, DateTime.UtcNow.AddDays(-1), "expired"),
+                    new LicenseInfo(new LicenseProduct(ProductType.Addin), new Version(10, 0, 1), new Edition(EditionType.Standard), null, "addin") },
+                Invalid = new[] { Lic(10, EditionType.Trial, DateTime.UtcNow.AddDays(-1), "invalid expired") },
+            };
+            ActivatorRuntime.Init(new KeyProvider(activator));
+            var control = new ActivationLicenseListControl { Activator = activator };
+            typeof(ActivationLicenseListControl).GetProperty(setting).SetValue(control, true);
+            using (Form form = new Form())
+            {
+                form.Controls.Add(control);
+                form.Show();
+                control.FillLicenseData();
+                Assert.Equal(expected, Rows((ListView)control.Controls[0], 5));
             }
         }
 

@@ -88,12 +88,13 @@ namespace Bridarix.Utils.GUI.Activator
 			licenses.Clear();
 			licCount = 0;
             LicenseInfo[] linfos = activator.GetValidLicenses();
-            ActivatorRuntime.ActivationProvider.Activator.GetMainProductVersion();
+            string mainVersion = ActivatorRuntime.ActivationProvider.Activator.GetMainProductVersion().ToStringNoBuild();
             if (linfos != null)
             {
                 foreach (LicenseInfo lic in linfos)
                 {
-                    addLicense(lic, true);
+                    if (!isHidden(lic, true, mainVersion))
+                        addLicense(lic, true);
                 }
             }
 			LicenseInfo[] invalidLics = activator.GetInvalidLicenses();
@@ -101,7 +102,8 @@ namespace Bridarix.Utils.GUI.Activator
 			{
 				foreach (LicenseInfo lic in invalidLics)
 				{
-					addLicense(lic, false);
+					if (!isHidden(lic, false, mainVersion))
+						addLicense(lic, false);
 				}
 			}
 
@@ -111,6 +113,17 @@ namespace Bridarix.Utils.GUI.Activator
 				listLicenses.Columns[4].AutoResize(ColumnHeaderAutoResizeStyle.ColumnContent);
 			if (listLicenses.Columns[4].Width < 90)
 				listLicenses.Columns[4].Width = 90;
+		}
+
+		/// <summary>
+		/// Whether the Hide... settings leave the license out: a version other than the main
+		/// product's (as listed, without the build), a valid license that shows as expired, an addin.
+		/// </summary>
+		private bool isHidden(LicenseInfo lic, bool valid, string mainVersion)
+		{
+			return (hideDifferentVersion && lic.LicVersion.ToStringNoBuild() != mainVersion)
+				|| (hideExpired && valid && lic.LicExpiry.HasValue && lic.LicExpiry.Value <= DateTime.UtcNow)
+				|| (hideAddin && lic.LicProduct.ProductType == ProductType.Addin);
 		}
 
 		private void addLicense(LicenseInfo lic, bool valid)
@@ -342,9 +355,11 @@ namespace Bridarix.Utils.GUI.Activator
 
 		public int Compare(object x, object y)
 		{
-			// This is a culture-sensitive compare of the cell text, so "10.0" sorts before "9.0",
-			// while dated expiry text sorts by time.
-			int result = String.Compare(((ListViewItem)x).SubItems[col].Text, ((ListViewItem)y).SubItems[col].Text);
+			// Column 1 (Version) compares as versions, so "9.0" sorts before "10.0"; the others are a
+			// culture-sensitive compare of the cell text, while dated expiry text sorts by time.
+			string a = ((ListViewItem)x).SubItems[col].Text, b = ((ListViewItem)y).SubItems[col].Text;
+			Version va, vb;
+			int result = col == 1 && Version.TryParse(a, out va) && Version.TryParse(b, out vb) ? va.CompareTo(vb) : String.Compare(a, b);
 			if (so == SortOrder.Descending)
 				return -result;
 			else
