@@ -28,7 +28,7 @@ namespace Tests.EditBox
         }
 
         [Fact]
-        public void GermanSharpSBecomesSSInCapitalsAndTheTagAfterItMoves()
+        public void GermanSharpSBecomesSSInCapitalsAndTheTagAfterItMovesWhereverTheSelectionStarts()
         {
             IEditBox box = EditBoxFactory.Create(new Language("ger-DE"));
             box.GraphicsProvider = new GraphicsProvider();
@@ -36,7 +36,7 @@ namespace Tests.EditBox
             box.MaxHeight = 100;
             box.SetSize(300, 30);
             SegmentBuilder b = new SegmentBuilder();
-            b.AppendString("Maß");
+            b.AppendString("Das Maß");
             b.AppendInlineTag(new InlineTag(InlineTagTypes.Empty, "x", null), false, false, false, false, false);
             b.AppendString(" gut");
             box.SetContent(SegmentConverter.Segment2Content(b.ToSegment()), false);
@@ -44,22 +44,22 @@ namespace Tests.EditBox
             {
                 f.Controls.Add((Control)box);
                 f.Show();
-                box.SetSelection(0, 4);
+                box.SetSelection(4, 8);
                 box.ToggleCase();
-                Assert.Equal("maß<x/> gut", EditBoxHost.Describe(box.Segment));
+                Assert.Equal("Das maß<x/> gut", EditBoxHost.Describe(box.Segment));
                 box.ToggleCase();
-                Assert.Equal("MASS<x/> gut", EditBoxHost.Describe(box.Segment));
-                Assert.Equal(5, box.SelEnd);
+                Assert.Equal("Das MASS<x/> gut", EditBoxHost.Describe(box.Segment));
+                Assert.Equal(9, box.SelEnd);
             }
         }
 
         [Theory]
         [InlineData("ger-DE", "straße", Case.State.allcaps, "STRASSE")]
-        [InlineData("gre-GR", "ΟΔΟΣ ΟΔΟΣ.", Case.State.nocaps, "οδος οδοσ.")]
+        [InlineData("gre-GR", "ΟΔΟΣ ΟΔΟΣ. ΣΑΣ, ΕΣΥΣ\uFFFC", Case.State.nocaps, "οδος οδος. σας, εσυς\uFFFC")]
         [InlineData("gre", "άλφα ΰ", Case.State.allcaps, "ΑΛΦΑ Ϋ")]
         [InlineData("tur-TR", "istanbul", Case.State.allcaps, "İSTANBUL")]
         [InlineData("eng-US", "  hello WORLD", Case.State.firstcap, "  Hello world")]
-        [InlineData("eng-US", "hello WORLD", Case.State.wordcaps, "Hello WORLD")]
+        [InlineData("eng-US", "hello WORLD", Case.State.wordcaps, "Hello World")]
         public void CaseRulesFollowTheLanguage(string language, string text, Case.State state, string expected)
         {
             Assert.Equal(expected, new Case(new Language(language)).Toggled(text, state));

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
@@ -36,6 +37,31 @@ namespace Tests.EditBox
                 Assert.Equal(2, changes);
                 Assert.Equal("Press Save now", mb.Box.Content.Text);
             }
+        }
+
+        private static EbTag Tag(int pos, InlineTagTypes type, string name)
+        {
+            return new EbTag(pos, new InlineTag(type, name, null));
+        }
+
+        [Fact]
+        public void TheRunBeforeTheCaretIsTheConsecutiveTagsEndingAtTheLastOne()
+        {
+            int start, last;
+            TagHelper.GetTagSequenceBeforeCaret(new[] { 2, 10, 11 }.Select(p => Tag(p, InlineTagTypes.Empty, "t")).ToList(), 12, out start, out last);
+            Assert.Equal(1, start);
+            Assert.Equal(2, last);
+        }
+
+        [Fact]
+        public void AnUnmatchedRunBeforeTheCaretFallsBackToTheRunBeforeIt()
+        {
+            var source = new List<EbTag> { Tag(0, InlineTagTypes.Opening, "p"), Tag(5, InlineTagTypes.Closing, "p"), Tag(8, InlineTagTypes.Empty, "x"), Tag(9, InlineTagTypes.Empty, "y"), Tag(12, InlineTagTypes.Opening, "q"), Tag(15, InlineTagTypes.Closing, "q") };
+            var target = new List<EbTag> { Tag(2, InlineTagTypes.Empty, "x"), Tag(3, InlineTagTypes.Empty, "y"), Tag(6, InlineTagTypes.Empty, "z") };
+
+            List<EbTag> next = TagHelper.GetTagPairToInsert(source, target, 7);
+
+            Assert.Equal("q/q", string.Join("", next.Select(t => (t.TagData.TagType == InlineTagTypes.Closing ? "/" : "") + t.TagData.Name)));
         }
 
         /// <summary>

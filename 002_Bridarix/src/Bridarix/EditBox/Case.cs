@@ -170,9 +170,9 @@ namespace Bridarix.EditBox
                 {
                     char c = text[i];
                     bool firstOfWord = i == 0 || Char.IsWhiteSpace(text[i - 1]) || text[i - 1] == '\uFFFC';
-                    // A capital sigma at the end of the text or before whitespace lowers to final
-                    // ς. Before punctuation it still becomes σ.
-                    char lower = c == 931/*Σ*/ && (i == text.Length - 1 || char.IsWhiteSpace(text[i + 1])) ? 'ς' : ti.ToLower(c);
+                    // A capital sigma at the end of a word (of the text, or before anything but a
+                    // letter: whitespace, punctuation, a tag) lowers to final ς.
+                    char lower = c == 931/*Σ*/ && (i == text.Length - 1 || !char.IsLetter(text[i + 1])) ? 'ς' : ti.ToLower(c);
                     switch (state)
                     {
                         case State.allcaps:
@@ -222,8 +222,9 @@ namespace Bridarix.EditBox
                     // rest: "  hello WORLD" gives "  Hello world".
                     return ti.ToTitleCase(text).Substring(0, firstCharIx + 1) + ti.ToLower(text).Substring(firstCharIx + 1);
                 case State.wordcaps:
-                    // ToTitleCase leaves words written wholly in capitals unchanged.
-                    return ti.ToTitleCase(text);
+                    // ToTitleCase leaves words written wholly in capitals unchanged, so the text is
+                    // lowered first.
+                    return ti.ToTitleCase(ti.ToLower(text));
                 default:
                     return text;
             }
@@ -275,9 +276,9 @@ namespace Bridarix.EditBox
                         if (selBase2Restore > start + i)
                             selBase2Restore += shift;
 
-                        // Shift followers of Tags
+                        // Shift followers of Tags (their Pos counts from the selection start, like i)
                         for (int j = 0; j < tags.Count; j++)
-                            if (tags[j].Pos > start + i)
+                            if (tags[j].Pos > i)
                             {
                                 // Tags are cloned before moving, so the original variant's tags
                                 // keep their positions.

@@ -58,7 +58,7 @@ namespace Bridarix.EditBox
                     if (pos != tTags[i].Pos)
                         break;
                 }
-                firstOfTagsBeforeCaret = i < 0 ? i + 1 : i;
+                firstOfTagsBeforeCaret = i + 1;
             }
 
             // delete the ones that are in the translation already
@@ -129,6 +129,7 @@ namespace Bridarix.EditBox
 
             // sTags is the caller's list, not a copy, so the removals below change sourceTags.
             List<EbTag> sTags = sourceTags;
+            List<EbTag> allSourceTags = new List<EbTag>(sourceTags);
 
             while (doCont)
             {
@@ -157,7 +158,7 @@ namespace Bridarix.EditBox
                         if (pos != tTags[i].Pos)
                             break;
                     }
-                    firstOfTagsBeforeCaret = i < 0 ? i + 1 : i;
+                    firstOfTagsBeforeCaret = i + 1;
                 }
 
                 // delete the ones that are in the translation already
@@ -194,7 +195,9 @@ namespace Bridarix.EditBox
                     // No match for the tags before the caret
                     // Try again from the preceding tag sequence
                     caretPos = tTags[firstOfTagsBeforeCaret].Pos;
-                    // Source tags removed in this round stay removed in the next round.
+                    // The next round matches against all source tags again.
+                    sTags.Clear();
+                    sTags.AddRange(allSourceTags);
                     continue;
                 }
 
@@ -615,7 +618,7 @@ namespace Bridarix.EditBox
                     if (pos != tags[i].Pos)
                         break;
                 }
-                firstOfTagsBeforeCaret = i < 0 ? i + 1 : i;
+                firstOfTagsBeforeCaret = i + 1;
             }
 
             startIndex = firstOfTagsBeforeCaret;
