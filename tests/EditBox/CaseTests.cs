@@ -53,6 +53,18 @@ namespace Tests.EditBox
             }
         }
 
+        [Fact]
+        public void ToggleCaseWithTrackingAndTheCaretAtTheEndChangesTheLastWord()
+        {
+            using (EditBoxHost h = new EditBoxHost(EditBoxHost.Plain("hello world")))
+            {
+                h.Box.SetTrackingBase(h.Box.Content, false);
+                h.Box.SetCaret(11);
+                h.Box.ToggleCase();
+                Assert.Equal("hello World", h.Text);
+            }
+        }
+
         [Theory]
         [InlineData("ger-DE", "straße", Case.State.allcaps, "STRASSE")]
         [InlineData("gre-GR", "ΟΔΟΣ ΟΔΟΣ. ΣΑΣ, ΕΣΥΣ\uFFFC", Case.State.nocaps, "οδος οδος. σας, εσυς\uFFFC")]

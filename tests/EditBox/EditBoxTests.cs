@@ -6,6 +6,7 @@ using System.Windows.Forms;
 using Bridarix.EditBox;
 using Bridarix.Utils;
 using MemoQ.CoreStructures;
+using Uniscribe;
 using Xunit;
 
 namespace Tests.EditBox
@@ -180,6 +181,33 @@ namespace Tests.EditBox
                 Assert.Equal(selStart, h.Box.SelStart);
                 Assert.Equal(selEnd, h.Box.SelEnd);
             }
+        }
+
+        [Fact]
+        public void OverwriteReplacesASelectionAloneAndOtherwiseTheNextCharacter()
+        {
+            using (EditBoxHost h = new EditBoxHost(EditBoxHost.Plain("abcdef")))
+            {
+                h.Box.Overwrite = true;
+                h.Box.SetSelection(1, 3);
+                h.Type("X");
+                Assert.Equal("aXdef", h.Text);
+                h.Type("Y");
+                Assert.Equal("aXYef", h.Text);
+            }
+        }
+
+        [Fact]
+        public void APlacedTagTakesTheFontOfTheCharacterBeforeIt()
+        {
+            Attr[] attrs = new Attr[4];
+            attrs[2].fontKey = attrs[3].fontKey = 1;
+            InlineObject[] tags = { new EbTag(0, new InlineTag(InlineTagTypes.Empty, "a", null)), new EbTag(3, new InlineTag(InlineTagTypes.Empty, "b", null)) };
+
+            EditContent content = new EditContent("abcd", attrs, tags, null);
+
+            Assert.Equal("\uFFFCabc\uFFFCd", content.Text);
+            Assert.Equal(1u, content.Attrs[4].fontKey);
         }
 
         [Fact]

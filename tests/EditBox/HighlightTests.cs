@@ -63,13 +63,13 @@ namespace Tests.EditBox
         }
 
         /// <summary>
-        /// Screen point quarters/4 into the character at pos (EM_POSFROMCHAR gives content x, y).
+        /// Screen point quarters/4 into the character at pos (EM_POSFROMCHAR gives client x, y).
         /// </summary>
         public Point ScreenPointOf(int pos, int quarters = 1)
         {
             int a = Send(0x00D6, pos), b = Send(0x00D6, pos + 1);
             int x = (a & 0xFFFF) + ((b & 0xFFFF) - (a & 0xFFFF)) * quarters / 4;
-            return Control.PointToScreen(new Point(x, (a >> 16) + Box.YBorder + Box.LineHeight / 2));
+            return Control.PointToScreen(new Point(x, (a >> 16) + Box.LineHeight / 2));
         }
 
         public void Dispose()
@@ -106,6 +106,26 @@ namespace Tests.EditBox
                 Assert.True(mb.Box.RemoveHL(key));
                 Assert.False(mb.Box.Content.Attrs[7].getHL(9));
                 Assert.Equal(Guid.Empty, mb.Box.TopMostCommentGuidAtPos(mb.ScreenPointOf(7)));
+            }
+        }
+
+        [Fact]
+        public void ADoubleClickOnTheRightHalfOfAHighlightsLastLetterSignalsIt()
+        {
+            using (MarkupBox mb = new MarkupBox("Press Save now"))
+            {
+                HLObject term = new HLObject();
+                term.Add(Guid.NewGuid(), new HLItemText(9, "Term"));
+                mb.Box.SetSelection(6, 10);
+                mb.Box.AddHLToSelection(term);
+                mb.Box.EnabledSignalHighlightDoubleClick = new[] { 9 };
+                int signalled = -1;
+                mb.Box.SignalHighlightDoubleClick += (type, pos) => signalled = pos;
+
+                Point p = mb.Control.PointToClient(mb.ScreenPointOf(9, 3));
+                mb.Send(0x0203, 1, p.X | (p.Y << 16));
+
+                Assert.Equal(9, signalled);
             }
         }
 

@@ -1,5 +1,6 @@
 using System;
 using System.Drawing;
+using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
 using Bridarix.EditBox;
@@ -41,6 +42,80 @@ namespace Tests.EditBox
             b.AppendInlineTag(new InlineTag(InlineTagTypes.Closing, "b", null), false, false, false, false, false);
             b.AppendString(words[2]);
             return SegmentConverter.Segment2Content(b.ToSegment());
+        }
+
+        private static int Send(IEditBox box, int msg, int wParam, int lParam = 0)
+        {
+            Message m = Message.Create(((Control)box).Handle, msg, (IntPtr)wParam, (IntPtr)lParam);
+            ((Control)box).WindowTarget.OnMessage(ref m);
+            return m.Result.ToInt32();
+        }
+
+        private const int EM_LINEINDEX = 0xBB, EM_LINEFROMCHAR = 0xC9, EM_POSFROMCHAR = 0xD6, EM_EXLINEFROMCHAR = 0x436;
+
+        /// <summary>
+        /// A shown box two lines high holding five lines of plain text; its first offsets on lines 1 and 2.
+        /// </summary>
+        private static Form Lines(out IEditBox box, out int line1, out int line2)
+        {
+            box = EditBoxFactory.Create(new Language("eng-US"));
+            box.GraphicsProvider = new GraphicsProvider();
+            box.AppearanceOptions = new Appearance();
+            box.MaxHeight = 40;
+            box.SetSize(150, 40);
+            box.SetContent(new EditContent("Press Save to keep all of the changes you made to the file today."), false);
+            Form form = new Form();
+            form.Controls.Add((Control)box);
+            form.Show();
+            Application.DoEvents();
+            IEditBox b = box;
+            line1 = Enumerable.Range(0, box.ContentSize).First(k => Send(b, EM_LINEFROMCHAR, k) == 1);
+            line2 = Enumerable.Range(0, box.ContentSize).First(k => Send(b, EM_LINEFROMCHAR, k) == 2);
+            return form;
+        }
+
+        [Fact]
+        public void LineIndexGivesTheFirstOffsetOfTheLineAndOfTheCaretsLine()
+        {
+            IEditBox box;
+            int line1, line2;
+            using (Lines(out box, out line1, out line2))
+            {
+                Assert.Equal(line1, Send(box, EM_LINEINDEX, 1));
+                Assert.Equal(line2, Send(box, EM_LINEINDEX, 2));
+                box.SetCaret(line2 + 2);
+                Assert.Equal(line2, Send(box, EM_LINEINDEX, -1));
+            }
+        }
+
+        [Fact]
+        public void LineFromCharMinusOneIsTheCaretsLineWithTrackedDeletions()
+        {
+            IEditBox box;
+            int line1, line2;
+            using (Lines(out box, out line1, out line2))
+            {
+                box.SetTrackingBase(box.Content, false);
+                box.Replace(0, 6, "");
+                box.SetCaret(line2);
+                int caretLine = Send(box, EM_LINEFROMCHAR, line2);
+                Assert.Equal(caretLine, Send(box, EM_LINEFROMCHAR, -1));
+                Assert.Equal(caretLine, Send(box, EM_EXLINEFROMCHAR, 0, -1));
+            }
+        }
+
+        [Fact]
+        public void PosFromCharAnswersClientCoordinatesOfAScrolledBox()
+        {
+            IEditBox box;
+            int line1, line2;
+            using (Lines(out box, out line1, out line2))
+            {
+                box.VPos = box.LineHeight;
+                int p = Send(box, EM_POSFROMCHAR, line2 + 1);
+                box.SimulateClick(p & 0xFFFF, (p >> 16) + box.LineHeight / 2);
+                Assert.Equal(line2 + 1, box.InsPos);
+            }
         }
 
         [Theory]

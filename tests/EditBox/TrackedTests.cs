@@ -68,6 +68,37 @@ namespace Tests.EditBox
         }
 
         [Fact]
+        public void HLListSetWithTrackedDeletionsKeepsEachHighlightOnItsCharacter()
+        {
+            using (EditBoxHost h = new EditBoxHost(EditBoxHost.Plain("abc")))
+            {
+                h.Box.SetTrackingBase(h.Box.Content, false);
+                h.Box.Replace(1, 2, "");
+                HLObject comment = new HLObject();
+                comment.Add(Guid.NewGuid(), new HLItemText(9, "Comment"));
+                h.Box.SetSelection(1, 2);
+                h.Box.AddHLToSelection(comment);
+
+                h.Box.HLList = h.Box.HLList;
+
+                Assert.Equal("Comment", h.Box.HLList[1].TooltipText(true));
+            }
+        }
+
+        [Fact]
+        public void MovingAWordRightWithTrackingMovesTheVisibleText()
+        {
+            using (EditBoxHost h = new EditBoxHost(EditBoxHost.Plain("one two three")))
+            {
+                h.Box.SetTrackingBase(h.Box.Content, false);
+                h.Box.SetSelection(0, 4);
+                h.Box.MoveSelectedWordsRight();
+                Assert.Equal("two one three", h.Text);
+                Assert.Equal("4-8", h.Box.SelStart + "-" + h.Box.SelEnd);
+            }
+        }
+
+        [Fact]
         public void JamoInTheBoxComeOutOfTheSegmentAsSyllablesWithTagsMoved()
         {
             SegmentBuilder b = new SegmentBuilder();

@@ -664,10 +664,12 @@ namespace Bridarix.EditBox
                         return false;
                     if (_sendToShadowRichText)
                         return false;
-                    // A converted index of -1 means the line of the selection start.
-                    int charIdxE = _Effective2Tracked((int)m.LParam.ToInt32());
+                    // An index of -1 means the line of the selection start; others are converted.
+                    int charIdxE = (int)m.LParam.ToInt32();
                     if (charIdxE == -1)
                         charIdxE = _SelStart;
+                    else
+                        charIdxE = _Effective2Tracked(charIdxE);
                     m.Result = (IntPtr)OffsetToLine(charIdxE);
 
                     return true;
@@ -683,10 +685,8 @@ namespace Bridarix.EditBox
                     if (((uint)m.WParam.ToInt32() < 0x00010000 || (int)m.WParam.ToInt64() == -1) && (int)m.LParam.ToInt32() == 0)
                     {
                         int charIdx = (int)m.WParam.ToInt32() == -1 ? _ContentSize : _Effective2Tracked((int)m.WParam.ToInt32());
+                        // x and y are client coordinates.
                         _OffsetToXY(charIdx, out int xx, out int yy);
-                        // y moves from client to content coordinates by removing the top border
-                        // and adding the scroll offset.
-                        yy = yy - _YBORDER + VPos;
                         // y goes in the high word and x in the low word. Example: x 30 and y 12
                         // give 0x000C001E.
                         m.Result = (IntPtr)(((yy) << 16) | xx);
@@ -695,7 +695,6 @@ namespace Bridarix.EditBox
                     {
                         int charIdx = (int)m.LParam.ToInt32() == -1 ? _ContentSize : _Effective2Tracked((int)m.LParam.ToInt32());
                         _OffsetToXY(charIdx, out int xx, out int yy);
-                        yy = yy - _YBORDER + VPos;
                         try
                         {
                             POINT* ppos = (POINT*)m.WParam.ToPointer();
@@ -760,10 +759,12 @@ namespace Bridarix.EditBox
                         return false;
                     if (_sendToShadowRichText)
                         return false;
-                    int charIdx2 = _Effective2Tracked((int)m.WParam.ToInt32());
-                    // A negative index means the selection start.
+                    int charIdx2 = (int)m.WParam.ToInt32();
+                    // A negative index means the selection start; others are converted.
                     if (charIdx2 < 0)
                         charIdx2 = _SelStart;
+                    else
+                        charIdx2 = _Effective2Tracked(charIdx2);
                     m.Result = (IntPtr)OffsetToLine(charIdx2);
 
                     return true;
@@ -1354,8 +1355,9 @@ namespace Bridarix.EditBox
             else
             {
                 y = line * _lineHeight;
+                // From content to client coordinates, which XYToOffset takes.
+                y = y + _YBORDER - VPos;
             }
-            y = y - _YBORDER + VPos;
             return _uscdata.XYToOffset(x, y, out int newX, out int newY, out runout);
         }
 
@@ -1693,11 +1695,9 @@ namespace Bridarix.EditBox
                 return;
             int newX, newY;
             int charUnderCursor = _uscdata.XYToOffset(e.X, e.Y, out newX, out newY, out _lineEnd, out _pointedRTL);
-            if (_HandleSignalHighlightDoubleClick(charUnderCursor))
-                return;
 
             // The offset returned can be the character after the point, so stepping back keeps the
-            // word under the pointer. In RTL text the comparison is mirrored.
+            // word (and the highlight) under the pointer. In RTL text the comparison is mirrored.
             if (_pointedRTL)
             {
                 if (newX < e.X)
@@ -1708,6 +1708,8 @@ namespace Bridarix.EditBox
                 if (newX > e.X)
                     charUnderCursor = _uscdata.PrevChar(charUnderCursor);
             }
+            if (_HandleSignalHighlightDoubleClick(charUnderCursor))
+                return;
             // The word is found by going to the next word boundary and back from there.
             // _doubleClickDown lets MouseMove extend the selection by whole words.
             _wordSelEnd = _uscdata.NextWord(charUnderCursor);
@@ -2002,8 +2004,9 @@ namespace Bridarix.EditBox
             {
                 _AC.HandleCharBeforeInsert(c);
                 int rpEnd = _SelEnd;
-                // Overwrite never reaches past the end of the content.
-                if (Overwrite)
+                // Overwrite takes the next character only without a selection, and never reaches
+                // past the end of the content.
+                if (Overwrite && !HasSelection)
                     rpEnd = Math.Min(_ContentSize, _uscdata.NextChar(rpEnd));
                 // Typing after deleting or IME input starts a new undo run. Consecutive typed
                 // characters build one display text.

@@ -772,8 +772,9 @@ namespace Bridarix.EditBox
                     sb += sel.Length - dels;
                 else
                 {
-                    // A collapsed caret on a deleted character leaves the case unchanged.
-                    if (tracked.Attrs[sb - s].deleted)
+                    // A collapsed caret on a deleted character leaves the case unchanged; at the end
+                    // of the word there is no character under it.
+                    if (sb - s < tracked.Length && tracked.Attrs[sb - s].deleted)
                         return;
                     else
                     {
@@ -847,14 +848,17 @@ namespace Bridarix.EditBox
             // With no next word, nothing changes.
             if (toNext <= selEnd) return;
             EditContent selectedContent = getSelectedContentTracked();
+            int size = _ContentSize;
             using (new SuspendUpdate(this))
             {
                 _MarkedUREvent(Actions.MOVE);
                 _Replace(selStart, selEnd, "");
             }
+            // What the deletion removed: with tracking the deleted text stays, so nothing.
+            int removed = size - _ContentSize;
             // At the end of the text, trailing whitespace of the moved part goes before it.
             // Example: moving "a " past "b" in "a b" gives "b a", not "ba ".
-            if (toNext - (selEnd - selStart) == _ContentSize && selectedContent.Length > 0 && char.IsWhiteSpace(selectedContent.Text[selectedContent.Length - 1])) //We're in the end of the text
+            if (toNext - removed == _ContentSize && selectedContent.Length > 0 && char.IsWhiteSpace(selectedContent.Text[selectedContent.Length - 1])) //We're in the end of the text
             {
                 _Replace(_ContentSize, _ContentSize, new string(selectedContent.Text[selectedContent.Length - 1], 1));
                 _Replace(_ContentSize, _ContentSize, selectedContent);
@@ -864,11 +868,11 @@ namespace Bridarix.EditBox
             else
             {
                 _actualURDisplayText = _GetActionText(Actions.MOVE);
-                // After the delete, the target lies the selection length further back.
-                _Replace(toNext - (selEnd - selStart), toNext - (selEnd - selStart), selectedContent);
+                // After the delete, the target lies what the deletion removed further back.
+                _Replace(toNext - removed, toNext - removed, selectedContent);
             }
 
-            _SetSelection(toNext - (selEnd - selStart), toNext);
+            _SetSelection(toNext - removed, toNext - removed + (selEnd - selStart));
 
             // Forces a fresh layout.
             _fullHeight = -1;

@@ -430,7 +430,9 @@ namespace Bridarix.EditBox
                     foreach (bool bit in bits)
                     {
                         _HL.Add(!bit && ix < value.Length && value[ix] != null ? value[ix] : new HLObject());
-                        ix++;
+                        // value has no entries for the deleted (bit 11) positions.
+                        if (!bit)
+                            ix++;
                     }
                 }
                 applyHLFields();

@@ -570,9 +570,10 @@ namespace Bridarix.EditBox
 				for (int i=0; i<_tags.Count; i++)
 				{
 					_text.Insert(_tags[i].Pos, '\uFFFC');
-					// The inserted item gets default formatting except for the font key.
+					// The inserted item gets default formatting except for the font key, which is the
+					// character's before it.
 					Attr da = Attr.Default;
-					if (NA.Count > 0) da.fontKey = i == 0 ? NA[0].fontKey : NA[i - 1].fontKey;
+					if (NA.Count > 0) da.fontKey = _tags[i].Pos == 0 ? NA[0].fontKey : NA[_tags[i].Pos - 1].fontKey;
 					NA.Insert(_tags[i].Pos, da);
 					_attrs = NA.ToArray();
 					for (int j=0; j<_tags.Count; j++)
