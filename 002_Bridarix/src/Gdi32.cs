@@ -226,7 +226,7 @@ public struct ABC
 
 public class Gdi32
 {
-    [DllImport("gdi32.dll")]
+    [DllImport("gdi32.dll", CharSet = CharSet.Unicode)]
     public static extern IntPtr GetObject(IntPtr hgdiobj, int cbBuffer, IntPtr lpvObject);
     /// <summary>
     /// Copies the font's LOGFONT through a temporary unmanaged buffer. The result is GetObject's

@@ -199,7 +199,7 @@ namespace ClipboardLookupTool
         }
         private void resizeTMDgrv()
         {
-            int allWidth = dgrvTMPenalties.ClientSize.Width;
+            int allWidth = dgrvTMs.ClientSize.Width;
             colSearch.Width = 50;
             // With 636 pixels available: name = floor(586*0.4)-3 = 231, path = floor(586*0.2)-2 =
             // 115, source = (636-50-231-115)/2-8 = 112; the target column fills the rest.

@@ -31,6 +31,7 @@ extern GpStatus GdipCreateFromHDC(void *hdc, void **graphics);
 extern GpStatus GdipDeleteGraphics(void *graphics);
 extern GpStatus GdipCreateBitmapFromScan0(int w, int h, int stride, int format, void *scan0, void **bitmap);
 extern GpStatus GdipGetImageGraphicsContext(void *image, void **graphics);
+extern GpStatus GdipDisposeImage(void *image);
 extern GpStatus GdipStringFormatGetGenericTypographic(void **format);
 extern GpStatus GdipCloneStringFormat(const void *format, void **clone);
 extern GpStatus GdipGetStringFormatFlags(const void *format, int *flags);
@@ -1060,6 +1061,12 @@ EXPORT void *CreateIconIndirect(void *info)
 EXPORT int GetIconInfo(void *icon, void *info)
 {
     return 0;
+}
+
+/* Under Mono an HICON from Bitmap.GetHicon is a libgdiplus image. */
+EXPORT int DestroyIcon(void *icon)
+{
+    return icon && GdipDisposeImage(icon) == 0;
 }
 
 /* The BOOL settings read here (e.g. SPI_GETMOUSEVANISH) are all off. */

@@ -147,7 +147,7 @@ namespace Tests.EditBox
         public void GetNEHLArrayMapsHighlightsByCreatorTypeName()
         {
             HLObject[] hls = SegmentConverter.GetNEHLArray(
-                new[] { new Highlight(2, 3, new Creator()), new Highlight(0, 1, new Creator()) },
+                new[] { new Highlight(2, 3, new Creator()), new Highlight(0, 1, new Creator()), new Highlight(1, 1, null) },
                 new System.Collections.Generic.Dictionary<string, int> { { "Creator", 4 } });
             Assert.Equal(new ulong[] { 16, 0, 16, 16, 16 }, HLObject.ExtractFields(hls));
             Assert.Equal("term hit", hls[3].TooltipText(false));

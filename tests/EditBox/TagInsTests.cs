@@ -39,6 +39,17 @@ namespace Tests.EditBox
             }
         }
 
+        [Fact]
+        public void TagModeWithoutATagSourceInsertsNothing()
+        {
+            using (MarkupBox mb = new MarkupBox("Press Save now"))
+            {
+                mb.Box.TagInsModeGetter += () => true;
+                Click(mb, 6);
+                Assert.Equal("Press Save now", mb.Box.Content.Text);
+            }
+        }
+
         private static EbTag Tag(int pos, InlineTagTypes type, string name)
         {
             return new EbTag(pos, new InlineTag(type, name, null));
@@ -62,6 +73,21 @@ namespace Tests.EditBox
             List<EbTag> next = TagHelper.GetTagPairToInsert(source, target, 7);
 
             Assert.Equal("q/q", string.Join("", next.Select(t => (t.TagData.TagType == InlineTagTypes.Closing ? "/" : "") + t.TagData.Name)));
+        }
+
+        [Fact]
+        public void PairSearchAndSingleTagNeighbourSkipTagsThatCannotMatch()
+        {
+            // The closing tag at the end pairs with nothing; the ring goes on at the closing tag at 0.
+            var tags = new List<EbTag> { Tag(0, InlineTagTypes.Closing, "a"), Tag(2, InlineTagTypes.Empty, "x"), Tag(3, InlineTagTypes.Closing, "b") };
+            int start, length;
+            TagHelper.GetNextTagPair(tags, 1, out start, out length);
+            Assert.Equal(0, length);
+
+            // A structural source tag has no tag data; the target's tag is found after it.
+            InlineTag b = new InlineTag(InlineTagTypes.Opening, "b", null);
+            EbTag next = TagHelper.GetNextTag(new[] { new EbTag(0), new EbTag(2, b), Tag(4, InlineTagTypes.Closing, "b") }, new[] { new EbTag(1, b) }, 3);
+            Assert.Equal(InlineTagTypes.Closing, next.TagData.TagType);
         }
 
         /// <summary>

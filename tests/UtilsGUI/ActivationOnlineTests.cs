@@ -53,7 +53,7 @@ namespace Tests.UtilsGUI
         /// <summary>
         /// Runs ActivationOnlineControl on a shown form; returns the status text once fd was called.
         /// </summary>
-        private static string RunControl(string url, Hashtable fields, out Color bar)
+        private static string RunControl(string url, Hashtable fields, out Color bar, ActivationOnlineControl.ProcessActivationResponseDelegate pard = null)
         {
             ActivatorRuntime.Init(new KeyProvider(new ListActivator()));
             bool failed = false;
@@ -61,7 +61,7 @@ namespace Tests.UtilsGUI
             {
                 var control = new ActivationOnlineControl();
                 form.Controls.Add(control);
-                control.Init(url, fields, Refusal, null, () => failed = true);
+                control.Init(url, fields, pard ?? Refusal, null, () => failed = true);
                 form.Show();
                 control.Start();
                 Pump(() => failed);
@@ -90,6 +90,18 @@ namespace Tests.UtilsGUI
                     Assert.Same(button, form.AcceptButton);
                     Assert.Equal("AB12-CD34", server.LastFields["SerialNumber"]);
                 }
+            }
+        }
+
+        [Fact]
+        public void AnUnexpectedErrorInTheWorkerIsShownAsAFailure()
+        {
+            using (var server = new LicenseServerStandIn(0, 1, null))
+            {
+                server.ServeInBackground();
+                Color bar;
+                Assert.StartsWith(Key + "CommunicationFailed\n", RunControl(server.Url, new Hashtable(), out bar, r => { throw new FormatException("Bad answer"); }));
+                Assert.Equal(Color.Red, bar);
             }
         }
 

@@ -122,12 +122,12 @@ namespace Bridarix.Utils.GUI.Activator
         }
 
         /// <summary>
-        /// Runs on the UI thread through Invoke, so an unexpected worker exception is raised there
-        /// instead of ending the worker silently.
+        /// Runs on the UI thread through Invoke and shows an unexpected worker exception as a
+        /// failure there; thrown, Invoke would raise it again on the worker and end the process.
         /// </summary>
         private void onCommThreadException(System.Exception e)
         {
-            throw e;
+            onThreadCompletelyFailed(e.Message);
         }
 
         private void onUpdateStatusText(string msg)
@@ -228,9 +228,8 @@ namespace Bridarix.Utils.GUI.Activator
                 // write
                 try
                 {
-                    Stream requestStream = request.GetRequestStream();
-                    requestStream.Write(requestData, 0, requestData.Length);
-                    requestStream.Close();
+                    using (Stream requestStream = request.GetRequestStream())
+                        requestStream.Write(requestData, 0, requestData.Length);
 
                 }
                 catch (ThreadAbortException)

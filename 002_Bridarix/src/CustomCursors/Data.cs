@@ -58,6 +58,7 @@ namespace CustomCursors
                         attributes.SetColorMatrix(clrMatrix, ColorMatrixFlag.Default, ColorAdjustType.Bitmap);
                         grfx.DrawImage(combinedImage, new Rectangle(0, 0, andImage.Width, andImage.Height), 0, 0, combinedImage.Width,
                                        combinedImage.Height, GraphicsUnit.Pixel, attributes);
+                        attributes.Dispose();
                     }
                     User32.IconInfo tmp = new User32.IconInfo();
                     tmp.fIcon = false;
@@ -68,6 +69,7 @@ namespace CustomCursors
                     IntPtr icon = User32.CreateIconIndirect(ref tmp);
                     InvisibleCursor = new Cursor(icon);
                     Gdi32.DeleteObject(tmp.hbmColor);
+                    Gdi32.DeleteObject(tmp.hbmMask);
                 }
             }
         }
@@ -100,8 +102,11 @@ namespace CustomCursors
 					info.xHotspot = ArrowSize.Width - Cursors.Arrow.HotSpot.X;
 					info.yHotspot = Cursors.Arrow.HotSpot.Y;
 					info.fIcon = false;
+					User32.DestroyIcon(intPtr);
 					intPtr = User32.CreateIconIndirect(ref info);
 					SelCursor = new Cursor(intPtr);
+					Gdi32.DeleteObject(info.hbmColor);
+					Gdi32.DeleteObject(info.hbmMask);
 				}
 			}
 		}
@@ -286,6 +291,7 @@ namespace CustomCursors
                     IntPtr icon = User32.CreateIconIndirect(ref tmp);
                     Cursor res = new Cursor(icon);
                     Gdi32.DeleteObject(tmp.hbmColor);
+                    Gdi32.DeleteObject(tmp.hbmMask);
                     return res;
                 }
             }
@@ -334,7 +340,11 @@ namespace CustomCursors
         internal void ClearCache()
         {
             foreach (var c in tagCursors.Values)
+            {
+                // The cursor does not own the icon it was made from.
+                User32.DestroyIcon(c.Handle);
                 c.Dispose();
+            }
             tagCursors.Clear();
         }
 
@@ -381,16 +391,18 @@ namespace CustomCursors
                     ImageAttributes attributes = new ImageAttributes();
                     attributes.SetColorMatrix(clrMatrix, ColorMatrixFlag.Default, ColorAdjustType.Bitmap);
                     grfx.DrawImage(tag.Image, tagRect, 0, 0, tag.Image.Width, tag.Image.Height, GraphicsUnit.Pixel, attributes);
+                    attributes.Dispose();
                 }
                 User32.IconInfo tmp = new User32.IconInfo();
                 tmp.fIcon = false;
                 tmp.hbmColor = combinedImage.GetHbitmap();
                 tmp.hbmMask = combinedImage.GetHbitmap();
                 tmp.xHotspot = Cursors.IBeam.HotSpot.X;
-                tmp.yHotspot = Cursors.IBeam.HotSpot.Y + tag.Image.Height + tagOffsetY;
+                tmp.yHotspot = Cursors.IBeam.HotSpot.Y + tag.Image.Height * numC / denC + tagOffsetY;
                 IntPtr icon = User32.CreateIconIndirect(ref tmp);
                 Cursor res = new Cursor(icon);
                 Gdi32.DeleteObject(tmp.hbmColor);
+                Gdi32.DeleteObject(tmp.hbmMask);
                 tagCursors[pos] = res;
                 return res;
 

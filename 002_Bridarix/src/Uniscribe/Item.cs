@@ -283,8 +283,8 @@ namespace Uniscribe
         // trunc
 
         public bool Truncated {
-            // -1, set by ClearTrunc, means not truncated; a stored 0 also reads as not truncated.
-            get { return _totalTruncWidth > 0; }
+            // -1, set by ClearTrunc, means not truncated; a stored 0 keeps nothing.
+            get { return _totalTruncWidth >= 0; }
         }
 
         /// <summary>
@@ -1605,6 +1605,7 @@ namespace Uniscribe
                                 0, 0, w, h, GraphicsUnit.Pixel,
                                 ia);
                         }
+                        ia.Dispose();
                     }
 
                     // display it's tracked status too.

@@ -446,6 +446,9 @@ namespace Uniscribe
 			List<Attr> attrs;
 			_GetContentFromTo(0, ContentSize, out str, out attrs, out tags);
 			_RemoveDeleted(ref str, ref attrs, ref tags); 
+			foreach (Item I in _itemList) {
+				I.Dispose();
+			}
 			_itemList.Clear();
 			_UniscribeAnalyze(str.ToString(), attrs.ToArray(), tags.ToArray());
 			SetSelection(0, 0);
@@ -695,7 +698,7 @@ namespace Uniscribe
 						} else if (k==0 && !I.Whitespace(k)) {
 							result.Add(true);
 						} else if (I.WordStop(k)) {
-							if (k > 1 && (I.Text[k-1] == '\'' || I.Text[k-1] == '’' || I.Text[k-1] == 8217)) {
+							if (k > 0 && (I.Text[k-1] == '\'' || I.Text[k-1] == '’' || I.Text[k-1] == 8217)) {
 								result.Add(false);
 								continue;
 							}
@@ -1274,11 +1277,11 @@ namespace Uniscribe
                             item.SetTrunc(0, Math.Max(1, lineW - currentContentWidth), _gRTL);
                             currentContentWidth += item.TotalWidth;
                             // Everything that fits on the line is shown, the remaining items of the line are made invisible.
-                            while (itemIdx < _itemList.Count && !_ParagraphSeparator(itemIdx))
+                            while (itemIdx + 1 < _itemList.Count && !_ParagraphSeparator(itemIdx))
                             {
                                 itemIdx++;
                                 Item hideAllButIt = _LogicalItem(itemIdx);
-                                hideAllButIt.ShapeAndPlaceItem(item.ReplaceWS(_options.ShowNonPrintable), _lineHeight, _uscFonts, _options, _gRTL);
+                                hideAllButIt.ShapeAndPlaceItem(hideAllButIt.ReplaceWS(_options.ShowNonPrintable), _lineHeight, _uscFonts, _options, _gRTL);
 
                                 hideAllButIt.BreakLongLines(int.MaxValue, _lineHeight, _gRTL);
 
@@ -1956,17 +1959,17 @@ namespace Uniscribe
 				newText = prefix.ToString() + newText;
 
 				int count = a.Count;
-				a.AddRange(newAttrs);
+				a.AddRange(newAttrs ?? Attr.DefaultFormatting(newText.Length - prefix.Length));
 				newAttrs = a.ToArray();
 				for (int j = 0; j < newAttrs.Length; j++) {
 					if (j >= count) {
 						newAttrs[j].inserted = true;
 					}
 				}
-				foreach (InlineObject tag in newTags) {
+				foreach (InlineObject tag in newTags ?? new InlineObject[0]) {
 					tag.Pos += prefix.Length;
 				}
-				b.AddRange(newTags);
+				b.AddRange(newTags ?? new InlineObject[0]);
 				newTags = b.ToArray();
 			}
 

@@ -122,6 +122,7 @@ namespace Bridarix.EditBox
             }
 
             _disposed = true;
+            base.Dispose(disposing);
         }
 
         #region Support
@@ -285,7 +286,10 @@ namespace Bridarix.EditBox
         /// </summary>
         internal void SetContent(EditContent content, bool RTL, bool CJK)
         {
-            // _uscFonts is created only by the GraphicsProvider setter.
+            // _uscFonts is created only by the GraphicsProvider setter. The old layout is disposed
+            // first: it disposes the fonts too, and they are made again on first use.
+            if (_uscdata != null)
+                _uscdata.Dispose();
             _uscdata = new UniscribeData(content.Text, content.Attrs, content.Tags, _uscFonts, (byte)(RTL ? 1 : 0), CJK, _options);
             _uscdata.CreateTruncBmp(true);
 

@@ -339,9 +339,9 @@ namespace Bridarix.EditBox
             tPos = new Point(X, caretPos.Y + host.LineHeight + 2);
             tPos = superC.PointToScreen(tPos);
 
-            // If the popup would run past the screen height, it is flipped above the line. The 4
-            // pixels cover the 2-pixel gap on both sides.
-            if (tPos.Y + popup.Height > Screen.FromControl(popup).Bounds.Height)
+            // If the popup would run past the screen's bottom edge, it is flipped above the line.
+            // The 4 pixels cover the 2-pixel gap on both sides.
+            if (tPos.Y + popup.Height > Screen.FromControl(popup).Bounds.Bottom)
             {
                 tPos.Y -= popup.Height + host.LineHeight + 4;
             }

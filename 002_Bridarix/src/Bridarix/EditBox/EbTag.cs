@@ -347,13 +347,17 @@ namespace Bridarix.EditBox
         }
 
         /// <summary>
-        /// Redraws into the existing bitmaps, for example with new colours. Does nothing before
-        /// CreateImage has run.
+        /// Clears the existing bitmaps and redraws into them, for example with new colours. Does
+        /// nothing before CreateImage has run.
         /// </summary>
         public override void ReCreateImage(EditBoxOptions options)
         {
             if ((_bmp != null) && (_bmpS != null))
             {
+                using (Graphics g = Graphics.FromImage(_bmp))
+                    g.Clear(Color.Transparent);
+                using (Graphics g = Graphics.FromImage(_bmpS))
+                    g.Clear(Color.Transparent);
                 Font font = _CreateTagFont(_bmp.Height);
                 _DrawImages(font, options);
                 font.Dispose();

@@ -1831,6 +1831,8 @@ namespace Bridarix.EditBox
                     if (tags == null)
                         loadTags();
                     int o2 = host._uscdata.XYToOffset(cp.X, cp.Y, out newX, out newX, out bool bol);
+                    // Without a GetInsertTags handler there are no tags to offer.
+                    if (tags != null)
                     foreach (KeyValuePair<SERange, EbTag> kvp in tags)
                     {
                         if (kvp.Key.Contains(o2))

@@ -233,7 +233,7 @@ namespace Bridarix.EditBox
         #region clipboard
         /// <summary>
         /// Copies the effective selection as FAEdit data plus Unicode text. A failure is logged
-        /// together with the window that holds the clipboard open.
+        /// together with the window that holds the clipboard open, and a cut then deletes nothing.
         /// </summary>
         internal void CopyToClipBoard(bool cut)
         {
@@ -258,6 +258,7 @@ namespace Bridarix.EditBox
             {
                 string details = ex.ToString() + "\r\n" + User32.GetOpenClipboardWindowText();
                 Bridarix.Utils.Log.WriteError("Clipboard.SetDataObject call failed\r\n" + details);
+                return;
             }
             if (cut)
             {

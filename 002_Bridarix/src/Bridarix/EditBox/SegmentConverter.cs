@@ -13,8 +13,8 @@ namespace Bridarix.EditBox
         /// Returns one entry per character position, each holding the convTable values and creator
         /// texts of all highlights covering it; uncovered positions stay null. The length is the
         /// last covered index plus one, never less than one. Example: highlights (Start 2, Length
-        /// 3) and (Start 0, Length 1) give 5 entries. Highlights whose creator type name is not in
-        /// convTable are skipped.
+        /// 3) and (Start 0, Length 1) give 5 entries. Highlights without a creator object, or whose
+        /// creator type name is not in convTable, are skipped.
         /// </summary>
         public static HLObject[] GetNEHLArray(IEnumerable<Highlight> highLights, Dictionary<string, int> convTable)
         {
@@ -29,7 +29,8 @@ namespace Bridarix.EditBox
 
             if (highLights != null)
                 foreach (Highlight hl in highLights)
-                    if (convTable.TryGetValue(hl.Creator.GetCreatorObject().GetType().Name, out palyaElem))
+                    if (hl.Creator != null && hl.Creator.GetCreatorObject() != null
+                        && convTable.TryGetValue(hl.Creator.GetCreatorObject().GetType().Name, out palyaElem))
                     {
                         // A zero-length highlight adds nothing.
                         for (int i = hl.Start; i != hl.Start + hl.Length; i++)

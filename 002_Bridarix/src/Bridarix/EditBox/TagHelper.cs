@@ -382,7 +382,7 @@ namespace Bridarix.EditBox
 
                 // Now inside the loop, looking for a pair
                 int j = i;
-                int ji = tags[start].Pos;
+                int ji = start < 0 ? -1 : tags[start].Pos;
                 int jj = tags[j].Pos;
 
                 while (start >= 0 && j < tags.Count)
@@ -413,7 +413,7 @@ namespace Bridarix.EditBox
                 i++;
 
                 // Visualize a ring
-                if (i == tags.Count - 1)
+                if (i == tags.Count)
                     i = 0;
             }
         }
@@ -456,7 +456,7 @@ namespace Bridarix.EditBox
                 }
                 else
                 {
-                    srcIndex = sTags.ToList().FindIndex(t => t.TagData.Equals((object)tTags[0].TagData));
+                    srcIndex = sTags.ToList().FindIndex(t => t.TagData != null && t.TagData.Equals((object)tTags[0].TagData));
                 }
 
                 if (sTags.Length == 1 && srcIndex != -1)
