@@ -283,7 +283,8 @@ namespace Uniscribe
         // trunc
 
         public bool Truncated {
-            // -1, set by ClearTrunc, means not truncated; a stored 0 keeps nothing.
+            // -1, set by ClearTrunc, means not truncated; otherwise SetTrunc stored the width kept,
+            // which may be 0.
             get { return _totalTruncWidth >= 0; }
         }
 

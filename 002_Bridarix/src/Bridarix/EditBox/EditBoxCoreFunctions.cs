@@ -1832,8 +1832,7 @@ namespace Bridarix.EditBox
                         loadTags();
                     int o2 = host._uscdata.XYToOffset(cp.X, cp.Y, out newX, out newX, out bool bol);
                     // Without a GetInsertTags handler there are no tags to offer.
-                    if (tags != null)
-                    foreach (KeyValuePair<SERange, EbTag> kvp in tags)
+                    foreach (KeyValuePair<SERange, EbTag> kvp in tags ?? new Dictionary<SERange, EbTag>())
                     {
                         if (kvp.Key.Contains(o2))
                         {
