@@ -50,7 +50,6 @@ namespace ClipboardLookupTool
             // it still grants ownership to this thread.
             hasHandle = true;
 
-            var currentDomain = AppDomain.CurrentDomain;
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
             // This runs before the UI language is read and the form is created, since both go
