@@ -28,7 +28,7 @@ namespace ClipboardLookupTool
 
         // The "Global\\" prefix makes the mutex visible across all sessions on the machine, so a
         // second copy started in any session is refused.
-        using (var cms = new Mutex(false, "Global\\" + appGuid))
+        using (var mutex = new Mutex(false, "Global\\" + appGuid))
         {
           bool hasHandle = false;
           try
@@ -37,7 +37,7 @@ namespace ClipboardLookupTool
             {
               // A zero timeout never blocks; false means another running copy already owns the
               // mutex.
-              if (!cms.WaitOne(0, false))
+              if (!mutex.WaitOne(0, false))
               {
                 MessageBox.Show(MemoQResourceManager.Instance.GetString("ClipboardLookupTool.SingleInstance"), MemoQResourceManager.Instance.GetString("ClipboardLookupTool.Warning"));
                 return;
@@ -77,7 +77,7 @@ namespace ClipboardLookupTool
             // The mutex is released only when it is owned, because releasing an unowned mutex
             // throws.
             if (hasHandle)
-              cms.ReleaseMutex();
+              mutex.ReleaseMutex();
           }
         }
       }
