@@ -203,8 +203,8 @@ namespace ClipboardLookupTool
             colSearch.Width = 50;
             // With 636 pixels available: name = floor(586*0.4)-3 = 231, path = floor(586*0.2)-2 =
             // 115, source = (636-50-231-115)/2-8 = 112; the target column fills the rest.
-            colTMName.Width = (int)Math.Floor((double)((allWidth - colSearch.Width) * 0.4)) - 3;
-            colPath.Width = (int)Math.Floor((double)((allWidth - colSearch.Width) * 0.2)) - 2;
+            colTMName.Width = (int)Math.Floor((allWidth - colSearch.Width) * 0.4) - 3;
+            colPath.Width = (int)Math.Floor((allWidth - colSearch.Width) * 0.2) - 2;
             colSourceL.Width = (allWidth - colSearch.Width - colTMName.Width - colPath.Width) / 2 - 8;
             colTargetL.AutoSizeMode = DataGridViewAutoSizeColumnMode.Fill;
         }
