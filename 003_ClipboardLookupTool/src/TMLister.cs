@@ -34,7 +34,7 @@ namespace ClipboardLookupTool
 
     private static TMGlobalInfoCollection getRegisteredTMs()
     {
-      return TranslationMemoryManager.getGlobalList(); // getGlobalList()
+      return TranslationMemoryManager.getGlobalList();
     }
 
     private static TMGlobalInfoCollection getLocalTMs()
