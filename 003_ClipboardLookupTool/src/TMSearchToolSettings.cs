@@ -151,8 +151,7 @@ namespace ClipboardLookupTool
         XmlSerializer serialiser = new XmlSerializer(typeof(TMSearchToolSettings));
         StringWriter writer = new StringWriter();
         serialiser.Serialize(writer, this);
-        string xmlString = writer.ToString();
-        return xmlString;
+        return writer.ToString();
       }
       catch (InvalidOperationException e)
       {
