@@ -174,10 +174,10 @@ namespace Bridarix.Utils.GUI.DirectoryServices.MemoQ.TSConfiguration.EditionPoli
 				var hGlobal = WinBase.GlobalLock(medium.u.hGlobal);
 				try
 				{
-					var uinfo = new ObjSel._DS_SELECTION_LIST(hGlobal);
+					var selectionList = new ObjSel._DS_SELECTION_LIST(hGlobal);
 					Selections = new List<DirectoryObjectSelection>();
 
-					foreach (var sel in uinfo.aDsSelection)
+					foreach (var sel in selectionList.aDsSelection)
 						Selections.Add(new DirectoryObjectSelection(sel, info.apwzAttributeNames));
 
 					return true;
