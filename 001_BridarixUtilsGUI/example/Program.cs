@@ -11,6 +11,7 @@ namespace UtilsGUIExample
     ///                                 the licence list; the selected licence is printed
     ///   activate URL [SERIAL [NAME]]  online activation against the licence server at URL
     ///   server PORT [REQUESTS]        the licence-server stand-in on the loopback address
+    ///   picker [users]                the directory object picker; each selection is printed
     /// Each demo is a class with "static int Run(string[] args)" taking the remaining arguments.
     /// </summary>
     internal static class Program
