@@ -1514,7 +1514,7 @@ namespace Bridarix.EditBox
             // content.HLs, so every attribute needs a matching entry.
             ulong[] al = HLObject.ExtractFields(content.HLs);
             for (int i = 0; i < content.Attrs.Length; i++)
-                content.Attrs[i].Field(33, 13, al[i]);
+                content.Attrs[i].Field(Uniscribe.Attr.Bits.hl, Uniscribe.Attr.Bits.hlLen, al[i]);
             _HL = new List<HLObject>(content.HLs);
 
             _uscdata.RaisePosFormatChanged = RaisePosFormatChanged;

@@ -251,7 +251,7 @@ namespace Bridarix.EditBox
         internal MemoQ.CoreStructures.RowDecorations.CachedSpellingError GrammarErrorInPos(Point screenPos, ref Rectangle boundary)
         {
             int start = -1, end = -1;
-            if (errorInPos(screenPos, 10, ref start, ref end, ref boundary))
+            if (errorInPos(screenPos, Uniscribe.Attr.Bits.curly2, ref start, ref end, ref boundary))
                 return new MemoQ.CoreStructures.RowDecorations.CachedSpellingError(start, end - start, true);
             else
                 return null;
@@ -261,7 +261,7 @@ namespace Bridarix.EditBox
         {
             word = null;
             int start = -1, end = -1;
-            if (errorInPos(screenPos, 9, ref start, ref end, ref boundary))
+            if (errorInPos(screenPos, Uniscribe.Attr.Bits.curly1, ref start, ref end, ref boundary))
             {
                 word = _GetContentFromTo(start, end, true).Text;
                 return new MemoQ.CoreStructures.RowDecorations.CachedSpellingError(start, end - start, false);
@@ -306,7 +306,7 @@ namespace Bridarix.EditBox
         /// </summary>
         private void getSpellingGrammarRuns(List<CachedSpellingError> spellRuns, bool isGrammar)
         {
-            bool[] curly = _uscdata.AttrBits(isGrammar ? 10 : 9, 0, int.MaxValue);
+            bool[] curly = _uscdata.AttrBits(isGrammar ? Uniscribe.Attr.Bits.curly2 : Uniscribe.Attr.Bits.curly1, 0, int.MaxValue);
             int spellRunStart = -1;
             for (int i = 0; i != curly.Length; i++)
             {
@@ -1158,7 +1158,7 @@ namespace Bridarix.EditBox
                 List<HLObject> lastNewHLs2 = HLObject.CloneList(lastOldHLs);
                 // With tracking, the old range stays in the text. Entries at positions with bit 12
                 // set are dropped, and the rest are kept ahead of the new entries.
-                bool[] ins = _uscdata.AttrBits(12, startCorr, endCorr);
+                bool[] ins = _uscdata.AttrBits(Uniscribe.Attr.Bits.inserted, startCorr, endCorr);
                 for (int i = ins.Length - 1; i >= 0; i--)
                 {
                     if (ins[i])

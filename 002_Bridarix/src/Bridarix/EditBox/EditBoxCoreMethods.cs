@@ -167,7 +167,7 @@ namespace Bridarix.EditBox
             List<HLObject> hls = _HL.GetRange(s, e - s);
             if (effective)
             {
-                bool[] bits = _uscdata.AttrBits(11, s, e);
+                bool[] bits = _uscdata.AttrBits(Uniscribe.Attr.Bits.deleted, s, e);
                 for (int i = bits.Length - 1; i >= 0; i--)
                 {
                     if (bits[i])
@@ -380,7 +380,7 @@ namespace Bridarix.EditBox
                 // With tracking, entries at positions with bit 11 set become empty objects.
                 // Example: bits 0,1,0 and {A, B, C} give {A, empty, C}.
                 List<HLObject> list = new List<HLObject>();
-                bool[] bits = _uscdata.AttrBits(11, 0, int.MaxValue);
+                bool[] bits = _uscdata.AttrBits(Uniscribe.Attr.Bits.deleted, 0, int.MaxValue);
                 int ix = 0;
                 foreach (bool bit in bits)
                 {
@@ -407,7 +407,7 @@ namespace Bridarix.EditBox
                 ACKill();
                 if (!TrackChanges)
                     return _HL.ToArray();
-                bool[] bits = _uscdata.AttrBits(11, 0, int.MaxValue);
+                bool[] bits = _uscdata.AttrBits(Uniscribe.Attr.Bits.deleted, 0, int.MaxValue);
                 List<HLObject> list = new List<HLObject>(_HL);
                 for (int i = bits.Length - 1; i >= 0; i--)
                 {
@@ -426,7 +426,7 @@ namespace Bridarix.EditBox
                 else
                 {
                     _HL = new List<HLObject>();
-                    bool[] bits = _uscdata.AttrBits(11, 0, int.MaxValue);
+                    bool[] bits = _uscdata.AttrBits(Uniscribe.Attr.Bits.deleted, 0, int.MaxValue);
                     int ix = 0;
                     foreach (bool bit in bits)
                     {
@@ -447,7 +447,7 @@ namespace Bridarix.EditBox
         internal HLObject[] AddHLToSelection(HLObject toAdd)
         {
             ACKill();
-            _uscdata.AttrBits(32, (bool[])null);
+            _uscdata.AttrBits(Uniscribe.Attr.Bits.hlTemp, null);
             HLObject[] hls = new HLObject[_ContentSize];
             for (int i = _SelStart; i < _SelEnd; i++)
                 hls[i] = toAdd;
@@ -466,7 +466,7 @@ namespace Bridarix.EditBox
         private void applyHLFields()
         {
             ulong[] fields = HLObject.ExtractFields(_HL.ToArray());
-            bool changed = _uscdata.AttrFields(33, 13, fields);
+            bool changed = _uscdata.AttrFields(Uniscribe.Attr.Bits.hl, Uniscribe.Attr.Bits.hlLen, fields);
             if (changed)
             {
                 _ToDraw = true;
@@ -497,7 +497,7 @@ namespace Bridarix.EditBox
                 else
                     fields[i] = 0;
             }
-            bool changed = _uscdata.AttrFields(29, 3, fields);
+            bool changed = _uscdata.AttrFields(Uniscribe.Attr.Bits.grhl, Uniscribe.Attr.Bits.grhlWidth, fields);
             if (changed)
             {
                 _ToDraw = true;

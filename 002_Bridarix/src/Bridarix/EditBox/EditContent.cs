@@ -85,7 +85,7 @@ namespace Bridarix.EditBox
 				HLObject.MergeHLLists(_hls, hls);
 				ulong[] fs = HLObject.ExtractFields(_hls);
 				for (int i=0; i<_attrs.Length; i++)
-					_attrs[i].Field(33, 13, fs[i]);
+					_attrs[i].Field(Attr.Bits.hl, Attr.Bits.hlLen, fs[i]);
 			}
 		}
 
