@@ -81,12 +81,9 @@ namespace Bridarix.EditBox
         /// </summary>
         void _SetIMEPos(IntPtr hIMC, int x, int y)
         {
-            int xx = x;
-            int yy = y;
-
             IME.COMPOSITIONFORM cof = new IME.COMPOSITIONFORM();
             cof.dwStyle = IME.CFStyle.CFS_RECT | IME.CFStyle.CFS_POINT;
-            cof.ptCurrentPos = new POINT(xx, yy);
+            cof.ptCurrentPos = new POINT(x, y);
             RECT rc = new RECT(_superC.ClientRectangle);
             Gdi32.InflateRect(ref rc, -_XBORDER, -_YBORDER);
             rc.Right = rc.Right - (_sb.Visible ? _sb.ClientRectangle.Width : 0);
@@ -273,7 +270,7 @@ namespace Bridarix.EditBox
                     // Cursor position inside the composition string, in characters.
                     if (IME.HasCompositionValue(m.LParam, IME.Composition.GCS_CURSORPOS))
                     {
-                        IMECaretPos = (int)IME.ImmGetCompositionString(hIMC, IME.Composition.GCS_CURSORPOS, "", 0);
+                        IMECaretPos = IME.ImmGetCompositionString(hIMC, IME.Composition.GCS_CURSORPOS, "", 0);
                         IME.DbgPrint("IMECaretPos: {0}", IMECaretPos);
                     }
                     // caretCompAttrBegin becomes the index of the first target-converted
@@ -561,23 +558,23 @@ namespace Bridarix.EditBox
                 // The coordinates are the low and high words of lParam, cast to short so that
                 // positions left of or above the client area stay negative while the mouse is
                 // captured.
-                case WM.WM_MOUSEMOVE: SBH.OnMouseMove(_super, new MouseEventArgs(Control.MouseButtons, 0, (short)(((int)m.LParam.ToInt32()) & 0xffff), (short)((((int)m.LParam.ToInt32()) >> 16) & 0xffff), 0)); return true;
+                case WM.WM_MOUSEMOVE: SBH.OnMouseMove(_super, new MouseEventArgs(Control.MouseButtons, 0, (short)(m.LParam.ToInt32() & 0xffff), (short)((m.LParam.ToInt32() >> 16) & 0xffff), 0)); return true;
 
-                case WM.WM_LBUTTONDOWN: SBH.OnMouseDown(_super, new MouseEventArgs(MouseButtons.Left, 1, (short)(((int)m.LParam.ToInt32()) & 0xffff), (short)((((int)m.LParam.ToInt32()) >> 16) & 0xffff), 0)); return true;
-                case WM.WM_MBUTTONDOWN: SBH.OnMouseDown(_super, new MouseEventArgs(MouseButtons.Middle, 1, (short)(((int)m.LParam.ToInt32()) & 0xffff), (short)((((int)m.LParam.ToInt32()) >> 16) & 0xffff), 0)); return true;
-                case WM.WM_RBUTTONDOWN: SBH.OnMouseDown(_super, new MouseEventArgs(MouseButtons.Right, 1, (short)(((int)m.LParam.ToInt32()) & 0xffff), (short)((((int)m.LParam.ToInt32()) >> 16) & 0xffff), 0)); return true;
+                case WM.WM_LBUTTONDOWN: SBH.OnMouseDown(_super, new MouseEventArgs(MouseButtons.Left, 1, (short)(m.LParam.ToInt32() & 0xffff), (short)((m.LParam.ToInt32() >> 16) & 0xffff), 0)); return true;
+                case WM.WM_MBUTTONDOWN: SBH.OnMouseDown(_super, new MouseEventArgs(MouseButtons.Middle, 1, (short)(m.LParam.ToInt32() & 0xffff), (short)((m.LParam.ToInt32() >> 16) & 0xffff), 0)); return true;
+                case WM.WM_RBUTTONDOWN: SBH.OnMouseDown(_super, new MouseEventArgs(MouseButtons.Right, 1, (short)(m.LParam.ToInt32() & 0xffff), (short)((m.LParam.ToInt32() >> 16) & 0xffff), 0)); return true;
 
                 // Double clicks go straight to OnMouseDoubleClick and bypass SBH.
-                case WM.WM_LBUTTONDBLCLK: OnMouseDoubleClick(new MouseEventArgs(MouseButtons.Left, 2, (short)(((int)m.LParam.ToInt32()) & 0xffff), (short)((((int)m.LParam.ToInt32()) >> 16) & 0xffff), 0)); return true;
-                case WM.WM_RBUTTONDBLCLK: OnMouseDoubleClick(new MouseEventArgs(MouseButtons.Right, 2, (short)(((int)m.LParam.ToInt32()) & 0xffff), (short)((((int)m.LParam.ToInt32()) >> 16) & 0xffff), 0)); return true;
+                case WM.WM_LBUTTONDBLCLK: OnMouseDoubleClick(new MouseEventArgs(MouseButtons.Left, 2, (short)(m.LParam.ToInt32() & 0xffff), (short)((m.LParam.ToInt32() >> 16) & 0xffff), 0)); return true;
+                case WM.WM_RBUTTONDBLCLK: OnMouseDoubleClick(new MouseEventArgs(MouseButtons.Right, 2, (short)(m.LParam.ToInt32() & 0xffff), (short)((m.LParam.ToInt32() >> 16) & 0xffff), 0)); return true;
 
                 // Left button up first ends the press in SBH, then raises MouseClick.
                 case WM.WM_LBUTTONUP: 
-                    SBH.OnMouseUp(_super, new MouseEventArgs(MouseButtons.Left, 1, (short)(((int)m.LParam.ToInt32()) & 0xffff), (short)((((int)m.LParam.ToInt32()) >> 16) & 0xffff), 0));
-                    OnMouseClick(new MouseEventArgs(MouseButtons.Left, 1, (short)(((int)m.LParam.ToInt32()) & 0xffff), (short)((((int)m.LParam.ToInt32()) >> 16) & 0xffff), 0));
+                    SBH.OnMouseUp(_super, new MouseEventArgs(MouseButtons.Left, 1, (short)(m.LParam.ToInt32() & 0xffff), (short)((m.LParam.ToInt32() >> 16) & 0xffff), 0));
+                    OnMouseClick(new MouseEventArgs(MouseButtons.Left, 1, (short)(m.LParam.ToInt32() & 0xffff), (short)((m.LParam.ToInt32() >> 16) & 0xffff), 0));
                     return true;
-                case WM.WM_MBUTTONUP: SBH.OnMouseUp(_super, new MouseEventArgs(MouseButtons.Middle, 1, (short)(((int)m.LParam.ToInt32()) & 0xffff), (short)((((int)m.LParam.ToInt32()) >> 16) & 0xffff), 0)); return true;
-                case WM.WM_RBUTTONUP: SBH.OnMouseUp(_super, new MouseEventArgs(MouseButtons.Right, 1, (short)(((int)m.LParam.ToInt32()) & 0xffff), (short)((((int)m.LParam.ToInt32()) >> 16) & 0xffff), 0)); return true;
+                case WM.WM_MBUTTONUP: SBH.OnMouseUp(_super, new MouseEventArgs(MouseButtons.Middle, 1, (short)(m.LParam.ToInt32() & 0xffff), (short)((m.LParam.ToInt32() >> 16) & 0xffff), 0)); return true;
+                case WM.WM_RBUTTONUP: SBH.OnMouseUp(_super, new MouseEventArgs(MouseButtons.Right, 1, (short)(m.LParam.ToInt32() & 0xffff), (short)((m.LParam.ToInt32() >> 16) & 0xffff), 0)); return true;
 
                 case WM.WM_MOUSELEAVE: SBH.OnMouseLeave(_super, new EventArgs()); return true;
 
@@ -609,7 +606,7 @@ namespace Bridarix.EditBox
                     CHARRANGE* chrgeG = (CHARRANGE*)m.LParam.ToPointer();
                     chrgeG->cpMin = SelStart;
                     // cpMax -1 reports that everything is selected.
-                    chrgeG->cpMax = (SelStart == 0) && (SelEnd == GetContentSize()) ? -1 : (int)SelEnd;
+                    chrgeG->cpMax = (SelStart == 0) && (SelEnd == GetContentSize()) ? -1 : SelEnd;
                     return true;
                 case WM.EM_EXSETSEL:
                     if (ACActive)
@@ -665,7 +662,7 @@ namespace Bridarix.EditBox
                     if (_sendToShadowRichText)
                         return false;
                     // An index of -1 means the line of the selection start; others are converted.
-                    int charIdxE = (int)m.LParam.ToInt32();
+                    int charIdxE = m.LParam.ToInt32();
                     if (charIdxE == -1)
                         charIdxE = _SelStart;
                     else
@@ -682,9 +679,9 @@ namespace Bridarix.EditBox
                     // equal to -1, wParam is the index and the point is returned packed. Otherwise
                     // wParam points to a POINT and lParam is the index. An index of -1 means the
                     // end of the content.
-                    if (((uint)m.WParam.ToInt32() < 0x00010000 || (int)m.WParam.ToInt64() == -1) && (int)m.LParam.ToInt32() == 0)
+                    if (((uint)m.WParam.ToInt32() < 0x00010000 || (int)m.WParam.ToInt64() == -1) && m.LParam.ToInt32() == 0)
                     {
-                        int charIdx = (int)m.WParam.ToInt32() == -1 ? _ContentSize : _Effective2Tracked((int)m.WParam.ToInt32());
+                        int charIdx = m.WParam.ToInt32() == -1 ? _ContentSize : _Effective2Tracked(m.WParam.ToInt32());
                         // x and y are client coordinates.
                         _OffsetToXY(charIdx, out int xx, out int yy);
                         // y goes in the high word and x in the low word. Example: x 30 and y 12
@@ -693,7 +690,7 @@ namespace Bridarix.EditBox
                     }
                     else
                     {
-                        int charIdx = (int)m.LParam.ToInt32() == -1 ? _ContentSize : _Effective2Tracked((int)m.LParam.ToInt32());
+                        int charIdx = m.LParam.ToInt32() == -1 ? _ContentSize : _Effective2Tracked(m.LParam.ToInt32());
                         _OffsetToXY(charIdx, out int xx, out int yy);
                         try
                         {
@@ -759,7 +756,7 @@ namespace Bridarix.EditBox
                         return false;
                     if (_sendToShadowRichText)
                         return false;
-                    int charIdx2 = (int)m.WParam.ToInt32();
+                    int charIdx2 = m.WParam.ToInt32();
                     // A negative index means the selection start; others are converted.
                     if (charIdx2 < 0)
                         charIdx2 = _SelStart;
@@ -778,7 +775,7 @@ namespace Bridarix.EditBox
                         return false;
                     // wParam is the buffer size including the null, so at most wParam-1 characters
                     // are copied.
-                    int ndx = (int)m.WParam.ToInt32() - 1;
+                    int ndx = m.WParam.ToInt32() - 1;
                     string sx;
                     if (GetContentSize() > ndx)
                         sx = getContentEff().Text.Substring(0, ndx) + '\0';

@@ -70,7 +70,7 @@ namespace Bridarix.EditBox
                 if (uc.IsMarker)
                 {
                     // replace tag with EmbeddedObject
-                    sb[i] = (char)0xFFFC; // EmbeddedObject char
+                    sb[i] = InlineObject.PlaceHolder; // EmbeddedObject char
                     // Each tag keeps its text index. A structural tag gets no tag data, which is
                     // how Content2Segment tells the two kinds apart.
                     if (uc.IsStructuralTag)
