@@ -9,13 +9,13 @@ public class Meter
 {
     private Stopwatch _sw;
     private double _counter;
-    private uint _counter1;
+    private uint _stopCount;
 
     public Meter()
     {
         _sw = new Stopwatch();
         _counter = 0.0;
-        _counter1 = 0;
+        _stopCount = 0;
     }
 
     public void Start()
@@ -27,14 +27,14 @@ public class Meter
     {
         _sw.Stop();
         _counter += count;
-        _counter1++;
+        _stopCount++;
     }
 
     public void Reset()
     {
         _sw.Reset();
         _counter = 0.0;
-        _counter1 = 0;
+        _stopCount = 0;
     }
 
     /// <summary>
@@ -55,7 +55,7 @@ public class Meter
     { get { return _sw.ElapsedMilliseconds; } }
 
     public uint Count
-    { get { return _counter1; } }
+    { get { return _stopCount; } }
 }
 
 public class CallStack

@@ -40,7 +40,7 @@ namespace Uniscribe
             public const int BidiStrong = 17;
             public const int RTL = 18;
             public const int RTLForce = 19;
-            public const int H7 = 20;
+            public const int HebrewMinus = 20;
             public const int temporary = 21;
             public const int IMEAttr = 22;
             /// <summary>
@@ -587,15 +587,15 @@ namespace Uniscribe
                 BitField.setbit(ref field1, Attr.Bits.RTLForce, value);
             }
         }
-        public bool fH7
+        public bool fHebrewMinus
         {
             get
             {
-                return BitField.getbit(field1, Attr.Bits.H7);
+                return BitField.getbit(field1, Attr.Bits.HebrewMinus);
             }
             set
             {
-                BitField.setbit(ref field1, Attr.Bits.H7, value);
+                BitField.setbit(ref field1, Attr.Bits.HebrewMinus, value);
             }
         }
         #endregion //access

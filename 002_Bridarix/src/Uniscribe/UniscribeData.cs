@@ -1619,10 +1619,10 @@ namespace Uniscribe
                     {
 						// Flags the '-' of a "[spaces/punctuation]-digit" run that directly
 						// follows the character. Example: the char at j = 0 followed by " -5"
-						// matches at 1 with length 3, so index 2 (the '-') gets fH7.
+						// matches at 1 with length 3, so index 2 (the '-') gets fHebrewMinus.
 						Match m = rgxDigitPunct.Match(input, j + 1);
 						if (m.Success && m.Index == j + 1) {
-							attrList[j + m.Length - 1].fH7 = true;
+							attrList[j + m.Length - 1].fHebrewMinus = true;
 						}
 					}
 
@@ -1631,7 +1631,7 @@ namespace Uniscribe
 					if ((j == input.Length - 1) || c == '￼' || nc == '￼' || c == '\t' || nc == '\t' || c == '\r'
 						|| nc == '\r' || c == '\u2029' || nc == '\u2029' || c == '\u200e' || nc == '\u200e' || c == '\u200f' || nc == '\u200f'
 						|| logAttrList[j].fWhiteSpace || logAttrList[j + 1].fWhiteSpace || (k == count - 1 && currSP->fComplex) || (k == count - 1 && nextSP->fComplex) 
-						|| attrList[j].fRTL != attrList[j + 1].fRTL || attrList[j].fH7 ||
+						|| attrList[j].fRTL != attrList[j + 1].fRTL || attrList[j].fHebrewMinus ||
 						((attrList[j].fCJKBreak || attrList[j+1].fCJKBreak) && !attrList[j].fCJK_OP && !attrList[j + 1].fCJK_CL) ||
 						(currSP->fNeedsWordBreaking && logAttrList[j + 1].fSoftBreak) || attrList[j].fontKey != attrList[j + 1].fontKey) 
 						{
@@ -1645,9 +1645,9 @@ namespace Uniscribe
 
 							default:
 								sa = scriptItems[i].analysis;
-								// An fH7 character closes an item that is forced to BiDi level 1
+								// An fHebrewMinus character closes an item that is forced to BiDi level 1
 								// (RTL).
-								if (attrList[j].fH7) {
+								if (attrList[j].fHebrewMinus) {
 									attrList[itemStart].fRTL = true;
 									sa.state.uBIDILevel = 1;
 									sa.fRTL = ((sa.state.uBIDILevel % 2) == 1);

@@ -188,7 +188,7 @@ namespace Bridarix.EditBox
                 at.fCJK_CL = false;
                 at.fCJK_OP = false;
                 at.fCJKBreak = false;
-                at.fH7 = false;
+                at.fHebrewMinus = false;
                 at.fPunct = false;
                 at.grhl = 0;
                 at.IMEAttr = 0;

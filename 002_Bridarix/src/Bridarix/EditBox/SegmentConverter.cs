@@ -24,13 +24,13 @@ namespace Bridarix.EditBox
                     if (hl.Start + hl.Length - 1 > firstEmptyArrayFrameNumber) //which is the last non-empty character
                         firstEmptyArrayFrameNumber = hl.Start + hl.Length - 1;
 
-            int palyaElem;
+            int hlType;
             HLObject[] res = new HLObject[firstEmptyArrayFrameNumber + 1]; //a filled array of nulls
 
             if (highLights != null)
                 foreach (Highlight hl in highLights)
                     if (hl.Creator != null && hl.Creator.GetCreatorObject() != null
-                        && convTable.TryGetValue(hl.Creator.GetCreatorObject().GetType().Name, out palyaElem))
+                        && convTable.TryGetValue(hl.Creator.GetCreatorObject().GetType().Name, out hlType))
                     {
                         // A zero-length highlight adds nothing.
                         for (int i = hl.Start; i != hl.Start + hl.Length; i++)
@@ -43,7 +43,7 @@ namespace Bridarix.EditBox
                                 hlText = hl.Creator.GetCreatorObject().GetText2.Text.ToString();
                             if (res[i] == null)
                                 res[i] = new HLObject();
-                            res[i].AddItem(palyaElem, hlText);
+                            res[i].AddItem(hlType, hlText);
                         }
                     }
             return res;
