@@ -84,7 +84,7 @@ namespace Tests.EditBox
                 mb.Box.QueryAutoPickHandler = () => picker;
                 mb.Box.SetCaret(6);
                 mb.Key(Keys.ControlKey);
-                mb.Key(Keys.ControlKey, 0x0101);
+                mb.Key(Keys.ControlKey, (int)WM.WM_KEYUP);
                 foreach (Keys k in keys)
                     mb.Key(k);
                 Assert.Equal(expected, mb.Box.Content.Text);

@@ -17,7 +17,7 @@ namespace Tests.EditBox
         private static Point ScreenPointOf(IEditBox box, int pos)
         {
             Control c = (Control)box;
-            Message m = Message.Create(c.Handle, 0x00D6, (IntPtr)pos, IntPtr.Zero);
+            Message m = Message.Create(c.Handle, (int)WM.EM_POSFROMCHAR, (IntPtr)pos, IntPtr.Zero);
             c.WindowTarget.OnMessage(ref m);
             int v = m.Result.ToInt32();
             return c.PointToScreen(new Point(v & 0xFFFF, (v >> 16) + box.LineHeight / 2));

@@ -46,10 +46,10 @@ namespace Tests.EditBox
         public void Type(string s)
         {
             foreach (char c in s)
-                Send(0x0102, c);
+                Send((int)WM.WM_CHAR, c);
         }
 
-        public void Key(Keys k, int msg = 0x0100)
+        public void Key(Keys k, int msg = (int)WM.WM_KEYDOWN)
         {
             Send(msg, (int)k);
         }
@@ -67,7 +67,7 @@ namespace Tests.EditBox
         /// </summary>
         public Point ScreenPointOf(int pos, int quarters = 1)
         {
-            int a = Send(0x00D6, pos), b = Send(0x00D6, pos + 1);
+            int a = Send((int)WM.EM_POSFROMCHAR, pos), b = Send((int)WM.EM_POSFROMCHAR, pos + 1);
             int x = (a & 0xFFFF) + ((b & 0xFFFF) - (a & 0xFFFF)) * quarters / 4;
             return Control.PointToScreen(new Point(x, (a >> 16) + Box.LineHeight / 2));
         }
@@ -123,7 +123,7 @@ namespace Tests.EditBox
                 mb.Box.SignalHighlightDoubleClick += (type, pos) => signalled = pos;
 
                 Point p = mb.Control.PointToClient(mb.ScreenPointOf(9, 3));
-                mb.Send(0x0203, 1, p.X | (p.Y << 16));
+                mb.Send((int)WM.WM_LBUTTONDBLCLK, 1, p.X | (p.Y << 16));
 
                 Assert.Equal(9, signalled);
             }

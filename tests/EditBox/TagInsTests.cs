@@ -100,9 +100,9 @@ namespace Tests.EditBox
             Cursor.Position = p;
             Application.DoEvents();
             Point c = mb.Control.PointToClient(p);
-            mb.Send(0x0020, mb.Control.Handle.ToInt32(), 1);
-            mb.Send(0x0201, 1, c.X | (c.Y << 16));
-            mb.Send(0x0202, 0, c.X | (c.Y << 16));
+            mb.Send((int)WM.WM_SETCURSOR, mb.Control.Handle.ToInt32(), 1);
+            mb.Send((int)WM.WM_LBUTTONDOWN, 1, c.X | (c.Y << 16));
+            mb.Send((int)WM.WM_LBUTTONUP, 0, c.X | (c.Y << 16));
         }
     }
 }

@@ -17,7 +17,7 @@ namespace Tests.EditBox
         private static int EndX(IEditBox box)
         {
             Control c = (Control)box;
-            Message m = Message.Create(c.Handle, 0x00D6, (IntPtr)box.ContentSize, IntPtr.Zero);
+            Message m = Message.Create(c.Handle, (int)WM.EM_POSFROMCHAR, (IntPtr)box.ContentSize, IntPtr.Zero);
             c.WindowTarget.OnMessage(ref m);
             return m.Result.ToInt32() & 0xFFFF;
         }
