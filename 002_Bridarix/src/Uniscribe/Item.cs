@@ -310,7 +310,7 @@ namespace Uniscribe
                 p = _PartXY(_parts[0].X + _totalWidth - _totalTruncWidth, gRTL, ref lineEnd1, out i1);
 
                 // pos of end of target part
-                int xEndOfPart = ((LinePart)_parts[i1]).X;
+                int xEndOfPart = _parts[i1].X;
 
                 uint endG = _parts[i1]._gstart;
                 for (; endG < _parts[i1]._gend && xEndOfPart < p.X; endG++) {
@@ -325,7 +325,7 @@ namespace Uniscribe
                 p = _PartXY(_parts[0].X + _totalWidth - _totalTruncWidth, gRTL, ref lineEnd1, out i1);
 
                 // pos of right end of target part
-                int xRightOfPart = ((LinePart)_parts[i1]).X + _parts[i1].Width;
+                int xRightOfPart = _parts[i1].X + _parts[i1].Width;
 
                 for (int endG = (int)_parts[i1]._gend - 1; endG >= _parts[i1]._gstart && xRightOfPart > p.X + _parts[i1].Width; endG--) {
                     xRightOfPart -= _widthList[endG];
@@ -336,7 +336,7 @@ namespace Uniscribe
                 p = _PartXY(_parts[0].X + _totalTruncWidth, gRTL, ref lineEnd1, out i1);
 
                 // pos of left end of target part
-                int xStartOfPart = ((LinePart)_parts[i1]).X;
+                int xStartOfPart = _parts[i1].X;
 
                 for (int endG = (int)_parts[i1]._gstart; endG < (int)_parts[i1]._gend && xStartOfPart < p.X - _parts[i1].Width; endG++) {
                     xStartOfPart += _widthList[endG];
@@ -348,7 +348,7 @@ namespace Uniscribe
                 p = _PartXY(_parts[0].X + _totalTruncWidth, gRTL, ref lineEnd1, out i1);
 
                 // pos of right end of target part
-                int xRightOfPart = ((LinePart)_parts[i1]).X + _parts[i1].Width;
+                int xRightOfPart = _parts[i1].X + _parts[i1].Width;
 
                 // Example: a part at X 0 with glyphs of 10, 10 and 10 and a kept width of 25 cuts
                 // at 25. The walk drops the last glyph (30 → 20), so the mark starts at 20.
@@ -402,7 +402,7 @@ namespace Uniscribe
             }
 
             // accumulated width of this part
-            int truncPartW = ((LinePart)_parts[part]).Width;
+            int truncPartW = _parts[part].Width;
             int snappedStartX = 0; // x-ofst from target part start to truncaded items new clip pos
             
             if (RTL && !gRTL) {
@@ -468,13 +468,13 @@ namespace Uniscribe
         public int NextLineOffset {
             get {
                 if (_parts.Count == 1) {
-                    return ((LinePart)_parts[0]).Height;
+                    return _parts[0].Height;
                 }
 
                 int nlOffset = 0;
 
                 for (int partIX = 0; partIX < _parts.Count - 1; partIX++) {
-                    nlOffset += ((LinePart)_parts[partIX]).Height;
+                    nlOffset += _parts[partIX].Height;
                 }
 
                 return nlOffset;
@@ -489,7 +489,7 @@ namespace Uniscribe
                 if (_parts.Count <= 1) {
                     return 0;
                 }
-                return ((LinePart)_parts[_parts.Count - 1]).Width;
+                return _parts[_parts.Count - 1].Width;
             }
         }
 
@@ -498,7 +498,7 @@ namespace Uniscribe
                 if (_parts.Count <= 1) {
                     return 0;
                 }
-                return ((LinePart)_parts[_parts.Count - 1]).Height;
+                return _parts[_parts.Count - 1].Height;
             }
         }
 
@@ -540,9 +540,9 @@ namespace Uniscribe
 
                 for (int ii = 1; ii < AttrList().Length; ii++) {
 
-                    Attr attr = ((Attr)Attr(ii));
+                    Attr attr = Attr(ii);
 
-                    if (attr.curly1 != ((Attr)Attr(0)).curly1) {
+                    if (attr.curly1 != Attr(0).curly1) {
                         return true;
                     }
                 }
@@ -566,7 +566,7 @@ namespace Uniscribe
             // Background priority: selection first, then active auto-pick (which shares
             // Highlight3's colour), then highlights 0 to 12 with the lowest index winning, then
             // the graded highlight, then IME fixed-converted, then the editor background.
-            Attr attr = ((Attr)Attr(charIX));
+            Attr attr = Attr(charIX);
 
             if (attr.sel) {
                 return options.GetColor(EditBoxColors.SelBackground);
@@ -647,7 +647,7 @@ namespace Uniscribe
         {
             // Foreground priority: temporary, then inserted, then deleted, then selection, so
             // tracked-change colours stay visible inside a selection.
-            Attr attr = ((Attr)Attr(charIX));
+            Attr attr = Attr(charIX);
 
             if (attr.temporary) {
                 return Color.LightSlateGray;
@@ -771,7 +771,7 @@ namespace Uniscribe
         public Point LastCaretPos(bool gRTL)
         {
             // For RTL text the caret after the last char sits at the left edge of the last part.
-            LinePart lp = (LinePart)_parts[_parts.Count - 1];
+            LinePart lp = _parts[_parts.Count - 1];
             return new Point(RTL ? lp.X : lp.X + lp.Width, lp.Y);
         }
 
@@ -878,8 +878,8 @@ namespace Uniscribe
             int visStart, visEnd;
 
             for (int ixPart = 0; ixPart < _parts.Count; ixPart++) {
-                visStart = ((LinePart)_parts[ixPart])._xstart;
-                visEnd = ((LinePart)_parts[ixPart])._xend;
+                visStart = _parts[ixPart]._xstart;
+                visEnd = _parts[ixPart]._xend;
 
                 if (visX < visStart) {
                     continue;
@@ -887,7 +887,7 @@ namespace Uniscribe
                 // Slices are half-open [_xstart, _xend). RTL with lineEnd also takes the end
                 // pixel, and a part that has glyphs but zero width matches at its single x.
                 if (!(visX < visEnd + (RTL && lineEnd ? 1 : 0))
-                && !(visX == visStart && visX == visEnd && ((LinePart)_parts[ixPart])._gend - ((LinePart)_parts[ixPart])._gstart != 0)) {
+                && !(visX == visStart && visX == visEnd && _parts[ixPart]._gend - _parts[ixPart]._gstart != 0)) {
                     continue;
                 }
 
@@ -898,22 +898,22 @@ namespace Uniscribe
                         if (visX != visStart) {
                             lineEnd = false;
                         }
-                        p.X = visX - visStart + ((LinePart)_parts[ixPart]).X;
-                        p.Y = ((LinePart)_parts[ixPart]).Y;
+                        p.X = visX - visStart + _parts[ixPart].X;
+                        p.Y = _parts[ixPart].Y;
                         partIX = ixPart;
                     }
                     else {
                         // beginning of line
                         if (lineEnd) {
                             // cursor at the end of initial RTL part
-                            p.X = ((LinePart)_parts[ixPart - 1]).X + ((LinePart)_parts[ixPart - 1]).Width;
-                            p.Y = ((LinePart)_parts[ixPart - 1]).Y;
+                            p.X = _parts[ixPart - 1].X + _parts[ixPart - 1].Width;
+                            p.Y = _parts[ixPart - 1].Y;
                             partIX = ixPart - 1;
                         }
                         else {
                             // cursor at the beginning of the line (before 1st LTR char)
-                            p.X = ((LinePart)_parts[ixPart]).X;
-                            p.Y = ((LinePart)_parts[ixPart]).Y;
+                            p.X = _parts[ixPart].X;
+                            p.Y = _parts[ixPart].Y;
                             partIX = ixPart;
                         }
                     }
@@ -926,22 +926,22 @@ namespace Uniscribe
                         if (visX != visEnd) {
                             lineEnd = false;
                         }
-                        p.X = visX - visStart + ((LinePart)_parts[ixPart]).X;
-                        p.Y = ((LinePart)_parts[ixPart]).Y;
+                        p.X = visX - visStart + _parts[ixPart].X;
+                        p.Y = _parts[ixPart].Y;
                         partIX = ixPart;
                     }
                     else {
                         // end of line
                         if (lineEnd) {
                             // cursor at the beginning of final LTC part
-                            p.X = ((LinePart)_parts[ixPart + 1]).X;
-                            p.Y = ((LinePart)_parts[ixPart + 1]).Y;
+                            p.X = _parts[ixPart + 1].X;
+                            p.Y = _parts[ixPart + 1].Y;
                             partIX = ixPart + 1;
                         }
                         else {
                             // cursor at the end of the line
-                            p.X = ((LinePart)_parts[ixPart]).X + ((LinePart)_parts[ixPart]).Width;
-                            p.Y = ((LinePart)_parts[ixPart]).Y;
+                            p.X = _parts[ixPart].X + _parts[ixPart].Width;
+                            p.Y = _parts[ixPart].Y;
                             partIX = ixPart;
                         }
                     }
@@ -979,7 +979,7 @@ namespace Uniscribe
             // Finds the part whose row holds ypos, snaps xpos to the nearest caret stop in it and
             // returns that absolute position. Returns -1 when no part claims the point.
             for (int ii = 0; ii < _parts.Count; ii++) {
-                Rectangle rc = new Rectangle(((LinePart)_parts[ii]).X, _parts[ii].Y, _parts[ii].Width, _parts[ii].Height);
+                Rectangle rc = new Rectangle(_parts[ii].X, _parts[ii].Y, _parts[ii].Width, _parts[ii].Height);
                 if (ypos >= rc.Top && ypos < rc.Bottom) {
                     if (gRTL) {
                         // In an RTL grid the following item lies to the left. A point at or past
@@ -1008,13 +1008,13 @@ namespace Uniscribe
                     // Shifts into the part's slice of the unbroken item before asking Uniscribe,
                     // then converts the found char and trailing flag back to x for the snapped
                     // caret.
-                    UniScribe.ScriptXtoCP(xpos - rc.Left + ((LinePart)_parts[ii])._xstart, _len, _glyphCount, _clusterList,
+                    UniScribe.ScriptXtoCP(xpos - rc.Left + _parts[ii]._xstart, _len, _glyphCount, _clusterList,
                         _svaList, _widthList, ref _analysis, out start, out trail);
                     UniScribe.ScriptCPtoX(start + trail, 0, _len, _glyphCount, _clusterList, _svaList, _widthList,
                         ref _analysis, out snappedX);
 
                     snappedY = rc.Y;
-                    snappedX = snappedX + (rc.Left - ((LinePart)_parts[ii])._xstart);
+                    snappedX = snappedX + (rc.Left - _parts[ii]._xstart);
                     // atEnd means the caret sits on the part's closing edge (left for RTL text)
                     // and that edge ends a line, either at a wrap or at the item's EOL.
                     atEnd = snappedX == (RTL ? rc.Left : rc.Right) && (ii < _parts.Count - 1 || EOL);
@@ -1371,7 +1371,7 @@ namespace Uniscribe
             // parts are stacked one lineHeight apart from Y. Both cases use +=, so the parts must
             // hold only relative offsets before this call.
             if (!Multiline) {
-                LinePart part = ((LinePart)_parts[0]);
+                LinePart part = _parts[0];
                 part.X += X;
                 part.Y += Y;
                 _parts[0] = part;
@@ -1379,7 +1379,7 @@ namespace Uniscribe
             }
 
             for (int ii = 0; ii < _parts.Count; ii++) {
-                LinePart part = ((LinePart)_parts[ii]);
+                LinePart part = _parts[ii];
                 part.X += (gRTL ? bounds.Right - part.Width : bounds.Left);
 
                 part.Y += Y + ii * lineHeight;
@@ -1454,7 +1454,7 @@ namespace Uniscribe
             }
 
             // the zero char is pivotal 
-            Attr attrc = ((Attr)Attr(0));
+            Attr attrc = Attr(0);
             // Rects grow char by char and are painted whenever colour, selection or part changes.
             // The loop runs to charIX == Len to flush the last one.
             Color currentBG = itemEolBG[0];
@@ -1462,7 +1462,7 @@ namespace Uniscribe
             int partIX = _PartIX(0);
 
             // create initial, totally empty background rect
-            Rectangle backgroundRect = new Rectangle(((LinePart)_parts[partIX]).X, ((LinePart)_parts[partIX]).Y, 0, ((LinePart)_parts[partIX]).Height);
+            Rectangle backgroundRect = new Rectangle(_parts[partIX].X, _parts[partIX].Y, 0, _parts[partIX].Height);
 
             int charIX, clusterFirstI;
 
@@ -1496,7 +1496,7 @@ namespace Uniscribe
                         }
 
                         if (ii != charIX) {
-                            attrc = ((Attr)Attr(ii));
+                            attrc = Attr(ii);
                             currentBG = itemEolBG[ii];
 
                             // Entering a new part restarts the rect at that part's left edge and
@@ -1504,10 +1504,10 @@ namespace Uniscribe
                             if (partIX != _PartIX(ii)) {
                                 partIX = _PartIX(ii);
 
-                                backgroundRect.X = ((LinePart)_parts[partIX]).X;
-                                backgroundRect.Y = ((LinePart)_parts[partIX]).Y;
+                                backgroundRect.X = _parts[partIX].X;
+                                backgroundRect.Y = _parts[partIX].Y;
                                 backgroundRect.Width = 0;
-                                backgroundRect.Height = ((LinePart)_parts[partIX]).Height;
+                                backgroundRect.Height = _parts[partIX].Height;
                             }
                             backgroundRect.Width += fract;
                         }
@@ -1538,7 +1538,7 @@ namespace Uniscribe
 
                 // trunc this part to "last" RECT
                 if (rc.Left + rc.Width - _parts[partIX].X > toSpace) {
-                    rc.Width = ((LinePart)_parts[partIX]).X + toSpace - rc.Left;
+                    rc.Width = _parts[partIX].X + toSpace - rc.Left;
                 }
             }
 
@@ -1546,7 +1546,7 @@ namespace Uniscribe
                 // since we're cheating by drawing RTL on LTR, and GDI/DC messes with us;
                 // mirror the rectangle within its part
 
-                int step_x = ((LinePart)_parts[partIX]).X * 2 + _parts[partIX].Width - rc.Right - rc.Left;
+                int step_x = _parts[partIX].X * 2 + _parts[partIX].Width - rc.Right - rc.Left;
                 // RTL text is laid out left to right internally, so the rect is mirrored within
                 // its part: left' = 2·part.X + part.Width - right. Example: with part X 100 and
                 // width 50, rect 100..110 moves by 40 to 140..150.
@@ -1593,7 +1593,7 @@ namespace Uniscribe
                             int h = ItemTag.ImageS.Height;
 
                             g.DrawImage(
-                                ItemTag.ImageS, new Rectangle(((LinePart)_parts[0]).X, ((LinePart)_parts[0]).Y, w, h),
+                                ItemTag.ImageS, new Rectangle(_parts[0].X, _parts[0].Y, w, h),
                                 0, 0, w, h, GraphicsUnit.Pixel,
                                 ia);
                         }
@@ -1602,7 +1602,7 @@ namespace Uniscribe
                             int h = ItemTag.Image.Height;
 
                             g.DrawImage(
-                                ItemTag.Image, new Rectangle(((LinePart)_parts[0]).X, ((LinePart)_parts[0]).Y, w, h),
+                                ItemTag.Image, new Rectangle(_parts[0].X, _parts[0].Y, w, h),
                                 0, 0, w, h, GraphicsUnit.Pixel,
                                 ia);
                         }
@@ -1612,11 +1612,11 @@ namespace Uniscribe
                     // display it's tracked status too.
 
                     TrackMark(
-                        hdc, _attrList[0], ((LinePart)_parts[0]).X, ((LinePart)_parts[0]).X + ((LinePart)_parts[0]).Width, ((LinePart)_parts[0]).Y, ((LinePart)_parts[0]).Height, options
+                        hdc, _attrList[0], _parts[0].X, _parts[0].X + _parts[0].Width, _parts[0].Y, _parts[0].Height, options
                         );
 
                     AutoPickMark(
-                        hdc, _attrList[0], ((LinePart)_parts[0]).X, ((LinePart)_parts[0]).X + ((LinePart)_parts[0]).Width, ((LinePart)_parts[0]).Y, ((LinePart)_parts[0]).Height, options
+                        hdc, _attrList[0], _parts[0].X, _parts[0].X + _parts[0].Width, _parts[0].Y, _parts[0].Height, options
                         );
                 }
             }
@@ -1626,8 +1626,8 @@ namespace Uniscribe
                 using (Graphics g = Graphics.FromHdc(hdc)) {
                     g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
 
-                    Rectangle rc = new Rectangle(((LinePart)_parts[0]).X, ((LinePart)_parts[0]).Y,
-                        ((LinePart)_parts[0]).Width, ((LinePart)_parts[0]).Height);
+                    Rectangle rc = new Rectangle(_parts[0].X, _parts[0].Y,
+                        _parts[0].Width, _parts[0].Height);
 
                     using (Pen p = new Pen(FG(0, options), Math.Max(1f, rc.Height / 24f))) {
                         p.LineJoin = System.Drawing.Drawing2D.LineJoin.Round;
@@ -1651,26 +1651,26 @@ namespace Uniscribe
 
                     TrackMark(
                         hdc, _attrList[0],
-                        ((LinePart)_parts[0]).X,
-                        ((LinePart)_parts[0]).X + ((LinePart)_parts[0]).Width,
-                        ((LinePart)_parts[0]).Y,
-                        ((LinePart)_parts[0]).Height,
+                        _parts[0].X,
+                        _parts[0].X + _parts[0].Width,
+                        _parts[0].Y,
+                        _parts[0].Height,
                         options);
 
                     // display it's tracked status too.
                     AutoPickMark(
                         hdc, _attrList[0],
-                        ((LinePart)_parts[0]).X,
-                        ((LinePart)_parts[0]).X + ((LinePart)_parts[0]).Width,
-                        ((LinePart)_parts[0]).Y,
-                        ((LinePart)_parts[0]).Height,
+                        _parts[0].X,
+                        _parts[0].X + _parts[0].Width,
+                        _parts[0].Y,
+                        _parts[0].Height,
                         options);
                 }
             }
             else {
                 // paint glyph runs, starting at the first part
 
-                int penX = ((LinePart)_parts[0]).X;
+                int penX = _parts[0].X;
 
                 int totalW = 0; // total of painted glyph-widths for Truncation purposes
 
@@ -1683,7 +1683,7 @@ namespace Uniscribe
                 if (_analysis.fRTL) {
                     // GDI/DC trick: RTL on LTR
                     prevMapMode = Gdi32.SetTextAlign(hdc, Gdi32.TA_RIGHT);
-                    penX = ((LinePart)_parts[0]).X + TotalWidth - 1;
+                    penX = _parts[0].X + TotalWidth - 1;
                     rundir = -1;
                 }
 
@@ -1801,7 +1801,7 @@ namespace Uniscribe
                         runXY.X,
                         runXY.X + runWidth * rundir,
                         runXY.Y,
-                        ((LinePart)_parts[_PartIX(lasti)]).Height,
+                        _parts[_PartIX(lasti)].Height,
                         options);
 
                     // display it's auto-pick status too.
@@ -1810,7 +1810,7 @@ namespace Uniscribe
                         runXY.X,
                         runXY.X + runWidth * rundir,
                         runXY.Y,
-                        ((LinePart)_parts[_PartIX(lasti)]).Height,
+                        _parts[_PartIX(lasti)].Height,
                         options);
 
                     // display IME candidate selection areas and decorations
@@ -1844,7 +1844,7 @@ namespace Uniscribe
             // Debug frames: red for an EOL item, a focus rectangle otherwise.
             if (options.ShowItemRectangles) {
                 for (int ii = 0; ii < _parts.Count; ii++) {
-                    RECT wRC = new RECT(((LinePart)_parts[ii]).X, ((LinePart)_parts[ii]).Y, _parts[ii].Width, _parts[ii].Height);
+                    RECT wRC = new RECT(_parts[ii].X, _parts[ii].Y, _parts[ii].Width, _parts[ii].Height);
                     Gdi32.InflateRect(ref wRC, -1, -1);
 
                     if (EOL) {
@@ -1889,7 +1889,7 @@ namespace Uniscribe
                     // 1-on 1-off. Their ends are inset by 2, 0 and 1 pixels.
                     p.DashPattern = new float[2] { 1, 3 };
 
-                    int y_start = pos.Y + ((LinePart)_parts[_PartIX(lasti)]).Height - offsetFromBottom;
+                    int y_start = pos.Y + _parts[_PartIX(lasti)].Height - offsetFromBottom;
                     g.DrawLine(p, pos.X + 2, y_start, pos.X + runWidth * runDir - 2, y_start);
                     y_start += 2;
                     g.DrawLine(p, pos.X + 0, y_start, pos.X + runWidth * runDir, y_start);
@@ -1909,10 +1909,10 @@ namespace Uniscribe
             Point pos,
             EditBoxOptions options)
         {
-            Attr attr = ((Attr)Attr(lasti));
+            Attr attr = Attr(lasti);
 
             if (attr.IMEAttr != 0) {
-                int y_height = ((LinePart)_parts[_PartIX(lasti)]).Height;
+                int y_height = _parts[_PartIX(lasti)].Height;
 
                 // Thickness scales with line height, so 32 pixels gives 1.5; target-converted text
                 // doubles it. IME_TARGET_NOTCONVERTED keeps the plain text colour.
