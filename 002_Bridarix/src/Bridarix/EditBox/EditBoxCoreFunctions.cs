@@ -225,7 +225,7 @@ namespace Bridarix.EditBox
             _grammarID = _nextGrammarID++;
             GrammarItem itemForGrammar = new GrammarItem(_grammarID, getContentEff().Text);
             SpellingItem[] spellDummy = new SpellingItem[0];
-            _spellingProvider.Analyze((IEditSpellingSink)_super, spellDummy, itemForGrammar);
+            _spellingProvider.Analyze(_super, spellDummy, itemForGrammar);
         }
         #endregion
 
@@ -1392,7 +1392,7 @@ namespace Bridarix.EditBox
         {
             if (_spellingProvider == null)
                 return false;
-            _spellingProvider.Analyze((IEditSpellingSink)_super, items, null);
+            _spellingProvider.Analyze(_super, items, null);
             return true;
         }
 
@@ -1498,7 +1498,7 @@ namespace Bridarix.EditBox
             {
                 // KeyState bit 8 is the Ctrl key. With Ctrl, or for a drag from elsewhere, the
                 // effect is Copy; a drag from this box without Ctrl is a Move.
-                if ((drgevent.KeyState & 8) != 8 && _dndContext.OwnDragDrop)
+                if ((drgevent.KeyState & (int)KeyState.CtrlKey) != (int)KeyState.CtrlKey && _dndContext.OwnDragDrop)
                     drgevent.Effect = DragDropEffects.Move;
                 else
                     drgevent.Effect = DragDropEffects.Copy;
@@ -1534,7 +1534,7 @@ namespace Bridarix.EditBox
             else if (!drgevent.Data.GetDataPresent(DataFormats.UnicodeText)
                 && !drgevent.Data.GetDataPresent("FAEdit"))
                 drgevent.Effect = DragDropEffects.None;
-            else if (((drgevent.KeyState & 8) != 8) && _dndContext.OwnDragDrop)
+            else if (((drgevent.KeyState & (int)KeyState.CtrlKey) != (int)KeyState.CtrlKey) && _dndContext.OwnDragDrop)
                 drgevent.Effect = DragDropEffects.Move;
             else
                 drgevent.Effect = DragDropEffects.Copy;

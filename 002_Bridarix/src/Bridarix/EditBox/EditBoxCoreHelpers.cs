@@ -17,7 +17,7 @@ namespace Bridarix.EditBox
             _super = super;
             _superC = super as Control;
             _superR = super as EditBoxR;
-            _SBH = new MouseSB.SBH((MouseSB.ISB)_super, false);
+            _SBH = new MouseSB.SBH(_super, false);
             Type t = _super.GetType();
             // A ScrollBars property, if the host has one, is set to None; this box scrolls with
             // the VScrollBar added below.

@@ -60,7 +60,7 @@ namespace Bridarix.EditBox
 			}
 			else
 				_attrs = Attr.DefaultFormatting(_text.Length);
-			_tags = ( tags==null ? new List<InlineObject>() : new List<InlineObject>((InlineObject[])tags) );
+			_tags = ( tags==null ? new List<InlineObject>() : new List<InlineObject>(tags) );
 			// _Init can add one placeholder and one Attr per tag, so it must run before _hls is
 			// sized from _attrs.
 			_Init();
