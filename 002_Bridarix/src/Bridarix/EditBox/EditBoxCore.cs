@@ -181,15 +181,14 @@ namespace Bridarix.EditBox
             new chord(Keys.Space | Keys.Control)
         };
         /// <summary>
-        /// LButton|MButton|Back|ShiftKey|Space|F17 add up to Keys.OemMinus (1+4+8+16+32+128 = 189),
-        /// so those rows are the main-keyboard minus key and the Subtract rows are the keypad
+        /// The OemMinus rows are the main-keyboard minus key and the Subtract rows are the keypad
         /// minus. A true third argument limits a chord to test mode.
         /// </summary>
         private static chord[] _specChords = new chord[]{
             new chord(Keys.Space|Keys.Shift|Keys.Control, '\u00a0'),
-            new chord(Keys.LButton | Keys.MButton | Keys.Back | Keys.ShiftKey | Keys.Space |Keys.F17| Keys. Control, '–'),
-            new chord(Keys.LButton | Keys.MButton | Keys.Back | Keys.ShiftKey | Keys.Space |Keys.F17| Keys. Control| Keys.Alt, '—'),
-            new chord(Keys.LButton | Keys.MButton | Keys.Back | Keys.ShiftKey | Keys.Space |Keys.F17| Keys. Shift| Keys.Control, '‑'),
+            new chord(Keys.OemMinus | Keys. Control, '–'),
+            new chord(Keys.OemMinus | Keys. Control| Keys.Alt, '—'),
+            new chord(Keys.OemMinus | Keys. Shift| Keys.Control, '‑'),
             new chord(Keys.Subtract | Keys. Control , '–'),
             new chord(Keys.Subtract | Keys. Control|Keys.Alt, '—'),
             new chord(Keys.Subtract | Keys. Shift|Keys.Control, '‑'),

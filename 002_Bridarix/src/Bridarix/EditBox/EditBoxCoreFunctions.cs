@@ -622,8 +622,7 @@ namespace Bridarix.EditBox
         /// </summary>
         internal void CaretNextWord()
         {
-            // The flag bits add up to Keys.Right (1+2+4+32 = 39), so this acts as Ctrl+Right.
-            _Navigate(new KeyEventArgs(Keys.LButton | Keys.RButton | Keys.MButton | Keys.Space | Keys.Control));
+            _Navigate(new KeyEventArgs(Keys.Right | Keys.Control));
         }
 
         /// <summary>
@@ -631,8 +630,7 @@ namespace Bridarix.EditBox
         /// </summary>
         internal void CaretPrevWord()
         {
-            // 1+4+32 = 37 = Keys.Left, so this acts as Ctrl+Left.
-            _Navigate(new KeyEventArgs(Keys.LButton | Keys.MButton | Keys.Space | Keys.Control));
+            _Navigate(new KeyEventArgs(Keys.Left | Keys.Control));
         }
 
         /// <summary>
@@ -672,7 +670,7 @@ namespace Bridarix.EditBox
         /// </summary>
         internal void CaretDocumentStart()
         {
-            _Navigate(new KeyEventArgs(Keys.MButton | Keys.Space | Keys.Control));
+            _Navigate(new KeyEventArgs(Keys.Home | Keys.Control));
         }
 
         /// <summary>
@@ -680,7 +678,7 @@ namespace Bridarix.EditBox
         /// </summary>
         internal void CaretDocumentEnd()
         {
-            _Navigate(new KeyEventArgs(Keys.LButton | Keys.RButton | Keys.Space | Keys.Control));
+            _Navigate(new KeyEventArgs(Keys.End | Keys.Control));
         }
         #endregion
 
